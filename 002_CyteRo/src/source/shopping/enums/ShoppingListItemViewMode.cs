@@ -1,0 +1,7 @@
+namespace CyteRo.source.shopping.enums {
+    public enum ShoppingListItemViewMode {
+        StillNeed,
+        AllItems,
+        AlreadyGot
+    }
+}

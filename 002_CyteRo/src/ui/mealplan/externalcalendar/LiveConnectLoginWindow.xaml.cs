@@ -1,0 +1,63 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+
+using CyteRo.source.common.utility;
+using CyteRo.source.db;
+using CyteRo.source.db.dao;
+using CyteRo.source.mealplan.externalcalendar.common.utility;
+using CyteRo.source.mealplan.externalcalendar.liveconnect.utility;
+using CyteRo.source.mealplan.externalcalendar.liveconnect.json;
+
+namespace CyteRo.ui.mealplan.externalcalendar
+{
+    /// <summary>
+    /// Interaction logic for LiveConnectLoginWindow.xaml
+    /// </summary>
+    public partial class LiveConnectLoginWindow : Window
+    {
+        public LiveConnectLoginWindow()
+        {
+            InitializeComponent();
+
+            /* now create the login uri */
+            StringBuilder sb = new StringBuilder();
+            sb.Append("https://login.live.com/oauth20_authorize.srf");
+            sb.Append("?response_type=code");
+            sb.Append("&client_id=");
+            sb.Append(LiveConnectCalendarConnector.ClientID);
+            // Scopes are joined by a pre-encoded %20; new scopes must follow that form.
+            sb.Append("&scope=wl.calendars_update%20wl.contacts_calendars%20wl.offline_access");
+            sb.Append("&redirect_uri=");
+            sb.Append(LiveConnectCalendarConnector.RedirectURI);
+
+            Uri uri = new Uri(sb.ToString());
+
+            /* navigate to the uri */
+            webBrowser.Navigate(uri);
+        }
+
+        private void webBrowser_LoadCompleted(object sender, NavigationEventArgs e)
+        {
+            // Reads the code from the redirect query rather than the page title, so pages loaded
+            // before the redirect are ignored.
+            if (e.Uri.Query.Contains("code="))
+            {
+                // The token is whatever follows the last "code=", so extra query parameters after
+                // it would be included.
+                string token = StringUtils.SubstringAfterLastIgnoreCase(e.Uri.Query,
+                            "code=");
+
+                LiveConnectCalendarConnector.GetInstance().AuthorizationCode = token;
+                Close();
+            }
+            else if (e.Uri.Query.Contains("error=access_denied"))
+            {
+                Close();
+            }
+        }
+    }
+}
