@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace Calendar.common.utility
 {
-    class CommonUtility
+    public class CommonUtility
     {
         public static object GetItemFromContainer(DependencyObject originalSource)
         {

@@ -553,6 +553,7 @@ namespace CyteRo.ui.admin {
         private void showHideDepartmentButton_Click(object sender, RoutedEventArgs e) {
             GroceryStoreDepartment department = (GroceryStoreDepartment)CommonUtility.GetItemFromContainer(departmentListBox, (DependencyObject)e.OriginalSource);
             department.IsHidden = !department.IsHidden;
+            GroceryStoreDAO.SaveDepartmentOrder(SelectedStore.ID, Departments);
         }
 
         private void popup_DragDelta(object sender, DragDeltaEventArgs e) {

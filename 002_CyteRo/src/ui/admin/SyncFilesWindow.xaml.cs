@@ -4,9 +4,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
-using CyteRo.source.admin.dao;
 using CyteRo.source.admin.beans;
-using CyteRo.source.common.logging;
 using CyteRo.source.common.utility;
 
 namespace CyteRo.ui.admin

@@ -162,6 +162,14 @@ namespace CyteRo.ui.common
                 NavigationPanel.Visibility = Visibility.Visible;
             }
 
+            // The calendar items depend on the database open, so they are re-read whenever a
+            // HomePage (the first page of an opened database) is shown.
+            if (MainFrame.Content is HomePage)
+            {
+                NotifyPropertyChanged("IsShowSyncWithCalendar");
+                NotifyPropertyChanged("SyncWithCalendarText");
+            }
+
             // Check for changed settings if we are navigating back from a Preferences Page
             if (navigatingPage is PreferencesPage)
             {
@@ -349,6 +357,11 @@ namespace CyteRo.ui.common
             {
                 ((HomePage)MainFrame.Content).BuildRecipeView();
             }
+        }
+
+        private void importRecipeFromWebsiteMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            MainFrame.Navigate(new ImportRecipeFromWebsitePage());
         }
 
         private void cleanUpMenuItem_Click(object sender, RoutedEventArgs e)

@@ -26,14 +26,10 @@ using CyteRo.source.common.dao;
 using CyteRo.source.common.dragdrop;
 using CyteRo.source.common.enums;
 using CyteRo.source.common.interfaces;
-using CyteRo.source.common.loader;
-using CyteRo.source.common.misc;
 using CyteRo.source.common.tasks;
-using CyteRo.source.common.tasks.interfaces;
 using CyteRo.source.common.utility;
 using CyteRo.source.mealplan.beans;
 using CyteRo.source.mealplan.dao;
-using CyteRo.source.mealplan.externalcalendar.common.enums;
 using CyteRo.source.mealplan.externalcalendar.common.interfaces;
 using CyteRo.source.mealplan.externalcalendar.common.utility;
 using CyteRo.source.mealplan.events.beans;
@@ -41,7 +37,6 @@ using CyteRo.source.mealplan.events.dao;
 using CyteRo.source.mealplan.interfaces;
 using CyteRo.source.mealplan.shoppinglist.printing;
 using CyteRo.source.recipe.common.beans;
-using CyteRo.source.recipe.common.converters;
 using CyteRo.source.recipe.common.dao;
 using CyteRo.source.recipe.common.enums;
 using CyteRo.source.recipe.ingredients.dao;
@@ -50,7 +45,6 @@ using CyteRo.source.recipe.search.beans;
 using CyteRo.source.recipe.search.dao;
 using CyteRo.source.shopping.shoppinglist.beans;
 using CyteRo.source.shopping.shoppinglist.dao;
-using CyteRo.source.upgrade.dao;
 using CyteRo.ui.admin;
 using CyteRo.ui.common;
 using CyteRo.ui.recipe;
@@ -1495,7 +1489,7 @@ namespace CyteRo.ui.home
 					}
 		
 					// add the sides
-					List<RecipeSideDish> sides = RecipeSideDishDAO.GetSideDishes(plannedRecipe.ID);
+					ObservableCollection<RecipeSideDish> sides = RecipeSideDishDAO.GetSideDishes(plannedRecipe.ID);
 					foreach (RecipeSideDish side in sides)
 					{
 						if (side.IsRecipe)
@@ -2328,11 +2322,11 @@ namespace CyteRo.ui.home
 			if (recipeSearchAdvancedOptionsBorder.IsVisible)
 			{
 				String ingredientID = null;
-				long? ratingID = null;
+				String ratingID = null;
 				int? prepTimeMinutes = null;
 				int? lastNoPerUomNumberAgo = null;
 				String lastNoPerUomUomID = null;
-				long? difficultyID = null;
+				String difficultyID = null;
 				double? estimatedCost = null;
 				
 				if (recipeSearchIngredientComboBox.SelectedValue != null)
@@ -2341,8 +2335,7 @@ namespace CyteRo.ui.home
 				}
 				if (recipeSearchRatingComboBox.SelectedValue != null)
 				{
-					// The unboxing cast needs the combo's Value to be a boxed long.
-					ratingID = (long)recipeSearchRatingComboBox.SelectedValue;
+					ratingID = (String)recipeSearchRatingComboBox.SelectedValue;
 				}
 				if (StringUtils.IsNotEmpty(recipeSearchPrepTimeTextBox.Text))
 				{
@@ -2356,7 +2349,7 @@ namespace CyteRo.ui.home
 				}
 				if (recipeSearchDifficultyComboBox.SelectedValue != null)
 				{
-					difficultyID = (long)recipeSearchDifficultyComboBox.SelectedValue;
+					difficultyID = (String)recipeSearchDifficultyComboBox.SelectedValue;
 				}
 				if (StringUtils.IsNotEmpty(recipeSearchPriceTextBox.Text))
 				{
@@ -2561,7 +2554,7 @@ namespace CyteRo.ui.home
 			}
 			
 			MainWindow.NotifyPropertyChanged("IsShowSyncWithCalendar");
-			NotifyPropertyChanged("SyncWithCalendarText");
+			MainWindow.NotifyPropertyChanged("SyncWithCalendarText");
         }
         
 		public void CalendarSyncStarting()

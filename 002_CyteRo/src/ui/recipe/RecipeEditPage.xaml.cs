@@ -21,7 +21,6 @@ using CyteRo.source.recipe.common.dao;
 using CyteRo.source.recipe.common.enums;
 using CyteRo.source.recipe.ingredients.dao;
 using System.ComponentModel;
-using CyteRo.source.common.beans.messages;
 using WindowsInput;
 
 namespace CyteRo.ui.recipe {

@@ -1,11 +1,14 @@
 using System;
+using System.ComponentModel;
 using System.Text;
+using CyteRo.source.common.converters;
 
 namespace CyteRo.source.common.beans {
     /// <summary>
     /// This bean is just a quantity field that understands fractions vs. decimals
     /// </summary>
     [Serializable]
+    [TypeConverter(typeof(QuantityConverter))]
     public class Quantity {
         /// <summary>
         /// Mode decides which fields are live: fraction uses numerator and denominator, value uses
@@ -44,10 +47,10 @@ namespace CyteRo.source.common.beans {
                 // A denominator of 1 is parsed as a whole number, so 4 over 1 becomes the fraction
                 // 4/1.
                 if(denominator.HasValue && denominator.Value != 1) {
-                    //can't have a decimal number in the denominator, it's just a value then
-                    if(denominator.Value.ToString().Contains(".")) {
-                        // A fractional denominator gives a single number, e.g. 1 / 2.5 = 0.4,
-                        // which the parser turns into 2/5.
+                    //can't have a decimal number in the numerator or denominator, it's just a value then
+                    if(denominator.Value.ToString().Contains(".") || numerator.Value.ToString().Contains(".")) {
+                        // A fractional part gives a single number, e.g. 1 / 2.5 = 0.4, which the
+                        // parser turns into 2/5.
                         double? finalQuantity = numerator / denominator;
                         ParseQuantityString(finalQuantity.ToString());
                     } else {

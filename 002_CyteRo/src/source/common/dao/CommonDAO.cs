@@ -187,7 +187,7 @@ namespace CyteRo.source.common.dao
                     sql.Append("insert into settings (setting_name, setting_value) values (@setting_name, @setting_value)");
                 }
 
-                using (SQLiteCommand cmd = new SQLiteCustomCommand(sql.ToString(), trans.Connection, trans))
+                using (SQLiteCustomCommand cmd = new SQLiteCustomCommand(sql.ToString(), trans.Connection, trans))
                 {
                     ((SQLiteCustomCommand)cmd).WithReplication = withReplication;
                     cmd.Parameters.Add(new SQLiteParameter("@setting_value", value));
@@ -236,7 +236,7 @@ namespace CyteRo.source.common.dao
 
                 String uomId = CommonDAO.GetNewID(trans, "uoms", "uom_id");
 
-                using (SQLiteCommand cmd = new SQLiteCustomCommand(sql.ToString(), trans.Connection, trans))
+                using (SQLiteCustomCommand cmd = new SQLiteCustomCommand(sql.ToString(), trans.Connection, trans))
                 {
                     cmd.Parameters.Add(new SQLiteParameter("@uom_id", uomId));
                     cmd.Parameters.Add(new SQLiteParameter("@uom", uom));
@@ -298,7 +298,7 @@ namespace CyteRo.source.common.dao
                     sql.Append("set uom = @uom ");
                     sql.Append("where uom_id = @uom_id ");
 
-                    using (SQLiteCommand sqlcmd = new SQLiteCustomCommand(sql.ToString(), conn))
+                    using (SQLiteCustomCommand sqlcmd = new SQLiteCustomCommand(sql.ToString(), conn))
                     {
                         sqlcmd.Parameters.Add(new SQLiteParameter("@uom", uomSelectItem.Label));
                         sqlcmd.Parameters.Add(new SQLiteParameter("@uom_id", uomSelectItem.Value));

@@ -8,11 +8,9 @@ using CyteRo.Properties;
 using CyteRo.source.admin.beans;
 using CyteRo.source.common.beans;
 using CyteRo.source.common.dao;
-using CyteRo.source.common.exceptions;
 using CyteRo.source.common.utility;
 using CyteRo.ui.admin;
 using System.Data;
-using Calendar.NET;
 
 namespace CyteRo.source.common.tasks
 {
@@ -57,7 +55,7 @@ namespace CyteRo.source.common.tasks
             Settings.Default.Save();
 
             Log.d(TAG, "Cleanup complete...");
-            List<SyncingDeviceBean> deviceBeans = SyncUtility.FetchActiveSyncingDevices();
+            IList<SyncingDeviceBean> deviceBeans = SyncUtility.FetchActiveSyncingDevices();
             foreach (SyncingDeviceBean bean in deviceBeans)
             {
                 // DateTime.MinValue means the device has never attempted a sync, so it is not

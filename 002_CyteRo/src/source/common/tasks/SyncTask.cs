@@ -12,7 +12,6 @@ using CyteRo.source.common.beans;
 using CyteRo.source.common.dao;
 using CyteRo.source.common.enums;
 using CyteRo.source.common.interfaces;
-using CyteRo.source.common.jaxb;
 using CyteRo.source.common.utility;
 using CyteRo.Properties;
 

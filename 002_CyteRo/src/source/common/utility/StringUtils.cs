@@ -6,7 +6,7 @@ namespace CyteRo.source.common.utility {
     /// Comparison utility class to ease the writing of pointless
     /// if statements with null values tested.
     /// </summary>
-    internal class StringUtils {
+    internal static class StringUtils {
 
 		/// <summary>
 		/// Compares any two objects through their string form. A null, an empty string, and an
@@ -58,7 +58,7 @@ namespace CyteRo.source.common.utility {
         /// <param name="stringA">the first string</param>
         /// <param name="stringB">the second string</param>
         /// <returns>true if the strings are the same when trimmed</returns>
-        public static bool EqualsTrim(string stringA, string stringB) {
+        public static bool EqualsTrim(this string stringA, string stringB) {
             // A whitespace-only string is not empty here, so "  " and null compare as unequal even
             // though both trim to nothing.
             if (IsEmpty(stringA) && IsEmpty(stringB)) {
@@ -79,7 +79,7 @@ namespace CyteRo.source.common.utility {
         /// <param name="a">the first string</param>
         /// <param name="b">the second string</param>
         /// <returns>true if they are the same</returns>
-        public static bool EqualsIgnoreCase(string a, string b) {
+        public static bool EqualsIgnoreCase(this string a, string b) {
             if (IsEmpty(a) && IsEmpty(b)) {
                 return true;
             }
@@ -99,7 +99,7 @@ namespace CyteRo.source.common.utility {
         /// </summary>
         /// <param name="a">the first string</param>
         /// <returns>true if a is null or blank</returns>
-        public static bool IsEmpty(string a) {
+        public static bool IsEmpty(this string a) {
             return string.IsNullOrEmpty(a);
         }
 
@@ -108,7 +108,7 @@ namespace CyteRo.source.common.utility {
         /// </summary>
         /// <param name="a">the first string</param>
         /// <returns>true if a is not null and not blank</returns>
-        public static bool IsNotEmpty(string a) {
+        public static bool IsNotEmpty(this string a) {
             return !string.IsNullOrEmpty(a);
         }
 
@@ -117,7 +117,7 @@ namespace CyteRo.source.common.utility {
 		/// </summary>
 		/// <param name="a">the first string</param>
 		/// <returns>true if a holds anything other than whitespace</returns>
-		public static bool IsNotBlank(string a) {
+		public static bool IsNotBlank(this string a) {
 			// Only CR, LF, tab and the plain space are removed, so a string of other whitespace
 			// such as NBSP still counts as not blank.
 			if (IsEmpty(a)) {
@@ -183,7 +183,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the string to check</param>
 		/// <param name="prefix">the prefix to search for</param>
 		/// <returns>true if s starts with prefix, false otherwise.</returns>
-		public static bool StartsWithIgnoreCase(string str, string prefix) {
+		public static bool StartsWithIgnoreCase(this string str, string prefix) {
 			return StartsWithInternal(str, prefix, true);
 		}
 
@@ -229,7 +229,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the string to check</param>
 		/// <param name="suffix">the suffix to search for</param>
 		/// <returns>true if s ends with suffix, false otherwise.</returns>
-		public static bool EndsWithIgnoreCase(string str, string suffix) {
+		public static bool EndsWithIgnoreCase(this string str, string suffix) {
 			return EndsWithInternal(str, suffix, true);
 		}
 
@@ -263,7 +263,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the string to search</param>
 		/// <param name="separator">the separator to look for</param>
 		/// <returns>everything after the first occurrence of separator</returns>
-		public static string SubstringAfterIgnoreCase(string str, string separator) {
+		public static string SubstringAfterIgnoreCase(this string str, string separator) {
 			// Returns null both for empty input and when the separator is missing, so callers that
 			// chain on the result must check for null.
 			bool strEmpty = IsEmpty(str);
@@ -287,7 +287,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the string to search</param>
 		/// <param name="separator">the separator to look for</param>
 		/// <returns>everything before the first occurrence of separator</returns>
-		public static string SubstringBeforeIgnoreCase(string str, string separator) {
+		public static string SubstringBeforeIgnoreCase(this string str, string separator) {
 			bool strEmpty = IsEmpty(str);
 			bool sepEmpty = IsEmpty(separator);
 			if (strEmpty || sepEmpty) {
@@ -309,7 +309,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the string to search</param>
 		/// <param name="separator">the separator to look for</param>
 		/// <returns>everything after the last occurrence of separator</returns>
-		public static string SubstringAfterLastIgnoreCase(string str, string separator) {
+		public static string SubstringAfterLastIgnoreCase(this string str, string separator) {
 			bool strEmpty = IsEmpty(str);
 			bool sepEmpty = IsEmpty(separator);
 			if (strEmpty || sepEmpty) {
@@ -358,7 +358,7 @@ namespace CyteRo.source.common.utility {
 		/// <param name="str">the source string</param>
 		/// <param name="searchFor">the value to seek within the source string</param>
 		/// <returns>true if source contains compareTo, false otherwise</returns>
-		public static bool ContainsIgnoreCase(string str, string searchFor) {
+		public static bool ContainsIgnoreCase(this string str, string searchFor) {
 			if (IsEmpty(str)) {
 				return false;
 			}
@@ -372,7 +372,7 @@ namespace CyteRo.source.common.utility {
 		/// </summary>
 		/// <param name="str">the string to clean</param>
 		/// <returns>a trimmed version of str with its whitespace collapsed</returns>
-		public static string CleanWhitespace(string str) {
+		public static string CleanWhitespace(this string str) {
 			// A null str throws here. Leading and trailing whitespace vanish because empty pieces
 			// are dropped: " a\t\tb " gives "a b".
 			string[] parts = str.Split(new char[] {' ', '\n', '\r', '\t', '\u00A0'}, StringSplitOptions.RemoveEmptyEntries);

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CyteRo.source.common.dao;
 using CyteRo.source.common.enums;
-using CyteRo.source.common.popups;
 using CyteRo.source.common.tasks;
 using CyteRo.source.common.utility;
 using System.Windows.Threading;
@@ -1407,7 +1406,7 @@ namespace CyteRo.source.common.utility
                             insertSql.Append("     @department_id, @department_name, @shopping_list_id) ");
                             // Both commands are prepared once and reused for every row, with only
                             // the parameter values changing.
-                            SQLiteCommand insertCmd = new SQLiteCustomCommand(insertSql.ToString(), conn, trans);
+                            SQLiteCustomCommand insertCmd = new SQLiteCustomCommand(insertSql.ToString(), conn, trans);
                             insertCmd.Parameters.Add(new SQLiteParameter("@department_id"));
                             insertCmd.Parameters.Add(new SQLiteParameter("@department_name"));
                             insertCmd.Parameters.Add(new SQLiteParameter("@shopping_list_id"));
@@ -1417,7 +1416,7 @@ namespace CyteRo.source.common.utility
                             updateSql.Append("     department_id = @department_id ");
                             updateSql.Append("WHERE shopping_list_id = @shopping_list_id ");
                             updateSql.Append("  and department_name = @department_name ");
-                            SQLiteCommand updateCmd = new SQLiteCustomCommand(updateSql.ToString(), conn, trans);
+                            SQLiteCustomCommand updateCmd = new SQLiteCustomCommand(updateSql.ToString(), conn, trans);
                             updateCmd.Parameters.Add(new SQLiteParameter("@department_id"));
                             updateCmd.Parameters.Add(new SQLiteParameter("@department_name"));
                             updateCmd.Parameters.Add(new SQLiteParameter("@shopping_list_id"));

@@ -695,11 +695,14 @@ namespace CyteRo.source.mealplan.dao {
                                         result = InsertPlannedRestaurant(trans, plannedMeal, restaurant);
                                     }
 
-                                    // Stops at the first component that fails to insert. The outer
-                                    // loop then carries on with the next meal.
+                                    // Stops at the first component that fails to insert, and the
+                                    // meal loop stops with it, so nothing is committed.
                                     if (!result) {
                                         break;
                                     }
+                                }
+                                if (!result) {
+                                    break;
                                 }
                             }
                         }

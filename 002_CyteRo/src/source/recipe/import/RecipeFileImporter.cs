@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Collections.ObjectModel;
 using CyteRo.source.common.utility;
-using CyteRo.source.common.window;
 using CyteRo.source.recipe.import.beans;
 using CyteRo.source.recipe.common.beans;
 
@@ -111,10 +110,12 @@ namespace CyteRo.source.recipe.import {
         }
 
         // instructions
+        num = 1;
         foreach (XmlNode instNode in recipeNode.SelectSingleNode("descendant::nmcd:instructions", namespageManager)
                                                .SelectNodes("descendant::nmcd:instruction", namespageManager)) {
           RecipeInstruction instruction = new RecipeInstruction();
           instruction.Text = GetString(instNode, namespageManager, "text");
+          instruction.Order = num++;
           recipe.Instructions.Add(instruction);
         }
 

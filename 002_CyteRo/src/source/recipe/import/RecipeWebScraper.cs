@@ -41,7 +41,7 @@ namespace CyteRo.source.recipe.import
 						}
 					}
 
-					using (StreamWriter sr = new StreamWriter(@"c:\recipe.html"))
+					using (StreamWriter sr = new StreamWriter(Path.Combine(Path.GetTempPath(), "recipe.html")))
 					{
 						sr.Write(html);
 					}
@@ -87,7 +87,7 @@ namespace CyteRo.source.recipe.import
 
 					if (debugLines.Count > 0)
 					{
-						using (StreamWriter sr = new StreamWriter(@"c:\recipe_debug.txt"))
+						using (StreamWriter sr = new StreamWriter(Path.Combine(Path.GetTempPath(), "recipe_debug.txt")))
 						{
 							sr.Write(string.Join("\r\n", debugLines));
 						}

@@ -25,7 +25,7 @@ namespace CyteRo.ui.mealplan.externalcalendar
 
             /* now create the login uri */
             StringBuilder sb = new StringBuilder();
-            sb.Append("https://accounts.google.com/o/oauth2/auth");
+            sb.Append(Properties.Settings.Default.GoogleAuthorizeURI);
             sb.Append("?response_type=code");
             sb.Append("&client_id=");
             sb.Append(GoogleCalendarConnector.ClientID);

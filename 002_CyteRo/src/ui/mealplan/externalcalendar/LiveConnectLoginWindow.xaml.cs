@@ -6,11 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 
 using CyteRo.source.common.utility;
-using CyteRo.source.db;
-using CyteRo.source.db.dao;
 using CyteRo.source.mealplan.externalcalendar.common.utility;
 using CyteRo.source.mealplan.externalcalendar.liveconnect.utility;
-using CyteRo.source.mealplan.externalcalendar.liveconnect.json;
 
 namespace CyteRo.ui.mealplan.externalcalendar
 {
@@ -25,7 +22,7 @@ namespace CyteRo.ui.mealplan.externalcalendar
 
             /* now create the login uri */
             StringBuilder sb = new StringBuilder();
-            sb.Append("https://login.live.com/oauth20_authorize.srf");
+            sb.Append(Properties.Settings.Default.LiveConnectAuthorizeURI);
             sb.Append("?response_type=code");
             sb.Append("&client_id=");
             sb.Append(LiveConnectCalendarConnector.ClientID);

@@ -3,12 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using CyteRo.source.common.utility;
-using CyteRo.source.db;
-using CyteRo.source.db.dao;
 using CyteRo.source.mealplan.externalcalendar.common.interfaces;
 using CyteRo.source.mealplan.externalcalendar.common.utility;
 using CyteRo.source.mealplan.externalcalendar.liveconnect.utility;
-using CyteRo.source.mealplan.externalcalendar.liveconnect.json;
 using CyteRo.source.mealplan.externalcalendar.google.utility;
 
 

@@ -13,7 +13,6 @@ using CyteRo.source.common.dao;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using System.Windows.Navigation;
-using CyteRo.source.recipe.common.utility;
 using System.Net.Sockets;
 using CyteRo.source.common.utility;
 using HtmlAgilityPack;
@@ -436,19 +435,23 @@ namespace CyteRo.ui.recipe.import
 
         private void addIngredientsImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            Recipe.Ingredients.Add(new RecipeIngredient());
         }
 
         private void removeIngredientHyperlink_Click(object sender, RoutedEventArgs e)
         {
+            Recipe.Ingredients.Remove((RecipeIngredient)((FrameworkContentElement)sender).DataContext);
         }
 
         private void addInstructionsImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            Recipe.Instructions.Add(new RecipeInstruction { Order = Recipe.Instructions.Count + 1 });
         }
 
 
         private void removeInstructionHyperlink_Click(object sender, RoutedEventArgs e)
         {
+            Recipe.Instructions.Remove((RecipeInstruction)((FrameworkContentElement)sender).DataContext);
         }
 
         private void startOverMenuItem_Click(object sender, RoutedEventArgs e)
@@ -620,7 +623,7 @@ namespace CyteRo.ui.recipe.import
             if (e.NewValue is RecipeTreeComposite)
             {
                 // The combo has no ItemsSource. Its Items holds only a copy of the picked node,
-                // and its SelectedItem binding pushes that copy into the recipe.
+                // and its SelectedValue binding pushes that node's ID into the recipe.
                 e.Handled = true;
 
                 // The handler is detached until the next opening attaches it again, so later

@@ -5,11 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using CyteRo.source.mealplan.dao;
-using CyteRo.source.mealplan.shoppinglist.beans;
 using CyteRo.source.mealplan.beans;
 using System.Printing;
 using System.Windows;
-using CyteRo.source.mealplan.shoppinglist.dao;
 using CyteRo.source.common.utility;
 
 namespace CyteRo.source.mealplan.shoppinglist.printing {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using CyteRo.source.common.database;
 using CyteRo.source.common.utility;
 using CyteRo.source.common.beans;
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 
-using CyteRo.source.common.database;
 using CyteRo.source.common.utility;
 
 namespace CyteRo.source.recipe.common.beans

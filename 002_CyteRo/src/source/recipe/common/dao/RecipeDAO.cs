@@ -362,7 +362,7 @@ namespace CyteRo.source.recipe.common.dao
         /// </summary>
         /// <param name="recipeViewMode">The recipe view mode</param>
         /// <returns>The recipe list</returns>
-        public static ObservableCollection<RecipeTreeComposite> BuildRecipes(RecipeViewMode recipeViewMode, RecipeViewMode? folderNameViewMode)
+        public static ObservableCollection<RecipeTreeComposite> BuildRecipes(RecipeViewMode recipeViewMode, RecipeViewMode? folderNameViewMode = null)
         {
             // Grouping modes return folders holding recipes, always with an "Other" folder. Other
             // modes return a flat recipe list.
@@ -377,7 +377,7 @@ namespace CyteRo.source.recipe.common.dao
             return BuildRecipes(recipeViewMode, null, folderNameViewMode);
         }
 
-        public static ObservableCollection<RecipeTreeComposite> BuildRecipes(RecipeViewMode recipeViewMode, string id, RecipeViewMode? folderNameViewMode)
+        public static ObservableCollection<RecipeTreeComposite> BuildRecipes(RecipeViewMode recipeViewMode, string id, RecipeViewMode? folderNameViewMode = null)
         {
             ObservableCollection<RecipeTreeComposite> recipeItems = new ObservableCollection<RecipeTreeComposite>();
 
@@ -598,7 +598,7 @@ namespace CyteRo.source.recipe.common.dao
         /// </summary>
         /// <param name="parent">The parent folder</param>
         /// <returns>The child folders of the parent folder</returns>
-        public static ObservableCollection<RecipeTreeComposite> BuildRecipeTree(RecipeViewMode recipeViewMode, RecipeTreeComposite parent, bool showRecipes, bool includeOtherFolder)
+        public static ObservableCollection<RecipeTreeComposite> BuildRecipeTree(RecipeViewMode recipeViewMode, RecipeTreeComposite parent = null, bool showRecipes = false, bool includeOtherFolder = true)
         {
             ObservableCollection<RecipeTreeComposite> recipeTreeComposites = new ObservableCollection<RecipeTreeComposite>();
 
@@ -2134,8 +2134,7 @@ namespace CyteRo.source.recipe.common.dao
                     sb.Append("update recipes ");
 
                     // The column to write depends on the type of folder the recipe was dropped on.
-                    // A rating folder writes into rating, so its ID must be a value that the
-                    // rating column can hold.
+                    // A rating folder's ID is 'CONV:' and the rating, so the rating is what follows.
                     if (composite.Parent is RecipeCategory)
                     {
                         sb.Append("set category_id = @value ");
@@ -2146,7 +2145,7 @@ namespace CyteRo.source.recipe.common.dao
                     }
                     else if (composite.Parent is RecipeRating)
                     {
-                        sb.Append("set rating = @value ");
+                        sb.Append("set rating = replace(@value, 'CONV:', '') ");
                     }
                     else if (composite.Parent is RecipeDifficulty)
                     {

@@ -6,6 +6,7 @@ namespace CyteRo.source.recipe.common.enums {
         Difficulty,
         Rating,
         Price,
-        PrepTime
+        PrepTime,
+        None
     }
 }

@@ -11,7 +11,6 @@ using CyteRo.source.shopping.shoppinglist.dao;
 using CyteRo.source.common.beans;
 using CyteRo.source.common.dao;
 using CyteRo.source.common.utility;
-using CyteRo.source.recipe.recipes.bean;
 using CyteRo.source.recipe.ingredients.dao;
 using CyteRo.source.shopping.shoppinglist.beans;
 

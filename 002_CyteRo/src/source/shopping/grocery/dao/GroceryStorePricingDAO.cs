@@ -221,7 +221,9 @@ namespace CyteRo.source.shopping.grocery.dao {
 						foreach(StorePrice storePrice in entry.AllStorePrices) {
 							// Rows with a store get an insert unless their price is null; rows
 							// without a store carry the item's default price, saved through the
-							// purchasing info or remind-me DAO.
+							// purchasing info or remind-me DAO. Every row is for this entry's item.
+							storePrice.PurchasingUomID = entry.PurchaseUomID;
+							storePrice.RemindMeID = entry.RemindMeID;
 							if( StringUtils.IsNotEmpty(storePrice.StoreID) ) {
 								// If the store price is NOT null AND it is an insert failure
 								if( storePrice.Price != null && !InsertStorePrice(trans, storePrice) ) {
@@ -229,11 +231,13 @@ namespace CyteRo.source.shopping.grocery.dao {
 									break;
 								}
 							} else if( StringUtils.IsNotEmpty(storePrice.PurchasingUomID) ) {
+								entry.DefaultPrice = storePrice.Price;
 								if( !PurchasingInfoDAO.UpdateDefaultPrice(trans, entry) ) {
 									returnValue = false;
 									break;
 								}
 							} else if( StringUtils.IsNotEmpty(storePrice.RemindMeID) ) {
+								entry.DefaultPrice = storePrice.Price;
 								if( !RemindMeItemDAO.UpdateDefaultPrice(trans, entry) ) {
 									returnValue = false;
 									break;

@@ -131,12 +131,12 @@ namespace CyteRo.source.shopping.purchasinginfo.dao
             args.Add(purchasingUom.IngredientID);
 
             // SQL equality never matches null, so each absent part is tested with "is null"
-            // instead of a bound parameter; otherwise a unit without a scale would never be found
-            // and would be inserted again on every save.
+            // instead of a bound parameter, and a decimal scale (no denominator) with "is";
+            // otherwise such a unit would never be found and would be inserted again on every save.
             if (purchasingUom.ScaleQty.HasValue)
             {
                 sql.Append("  and scale_qty_numerator = ? ");
-                sql.Append("  and scale_qty_denominator = ? ");
+                sql.Append("  and scale_qty_denominator is ? ");
                 args.Add(purchasingUom.ScaleQty.NumeratorOrValue);
                 args.Add(purchasingUom.ScaleQty.Denominator);
             }

@@ -765,7 +765,7 @@ namespace CyteRo.source.shopping.shoppinglist.beans
 				// exceeds the source, the result is zero or negative.
 				if (SourceQuantity > 0)
 				{
-					sourceQuantity qty = (SourceQuantity - OnHandQuantity);
+					double? qty = (SourceQuantity - OnHandQuantity);
 					return Math.Ceiling(qty.Value);
 				}
 				return null;

@@ -8,9 +8,6 @@ using CyteRo.source.common.beans;
 using CyteRo.source.common.interfaces;
 using CyteRo.source.common.utility;
 using CyteRo.source.shopping.shoppinglist.dao;
-using CyteRo.source.store.recipe.beans;
-using CyteRo.source.store.recipe.dao;
-using CyteRo.source.store.recipe.extras;
 using System.Collections.Specialized;
 using CyteRo.Properties;
 

@@ -188,8 +188,9 @@ namespace CyteRo.source.shopping.shoppinglist.dao
                 commandString.Append("            when pm.servings is null then r.servings ");
                 commandString.Append("            else pm.servings end * riv.amount_numerator amount_numerator, ");
                 // When the recipe has no serving count, both factors become 1 and the planned
-                // servings are ignored, so the recipe amount is used as written.
-                commandString.Append("       riv.amount_denominator * ifnull(r.servings, 1) amount_denominator, ");
+                // servings are ignored, so the recipe amount is used as written. A decimal amount
+                // is stored without a denominator, which counts as 1 here.
+                commandString.Append("       ifnull(riv.amount_denominator, 1) * ifnull(r.servings, 1) amount_denominator, ");
                 commandString.Append("       riv.scale_qty_numerator scale_qty_numerator, ");
                 commandString.Append("       riv.scale_qty_denominator scale_qty_denominator, ");
                 commandString.Append("       riv.department_id department_id ");
@@ -316,7 +317,7 @@ namespace CyteRo.source.shopping.shoppinglist.dao
                 // still 2.
                 commandString.Append("       case when r.servings is null then 1 ");
                 commandString.Append("            else r.servings end * riv.amount_numerator amount_numerator, ");
-                commandString.Append("       riv.amount_denominator * ifnull(r.servings, 1) amount_denominator, ");
+                commandString.Append("       ifnull(riv.amount_denominator, 1) * ifnull(r.servings, 1) amount_denominator, ");
                 commandString.Append("       riv.scale_qty_numerator scale_qty_numerator, ");
                 commandString.Append("       riv.scale_qty_denominator scale_qty_denominator, ");
                 commandString.Append("       riv.department_id department_id ");

@@ -239,9 +239,9 @@ namespace CyteRo.source.mealplan.externalcalendar.common.utility
         /// </summary>
         protected static string FormatDateDropTime(DateTime datetime)
         {
-            // The offset is written as hours times 100 with four digits. For example, +5.5h
-            // becomes "0550", and -4h becomes "-0400", which is longer than four characters.
-            return FormatDateDropTime(datetime, (DateTimeOffset.Now.Offset.TotalHours * 100).ToString("0000"));
+            // The local offset as "-04:00" or "+05:30", escaped for the query string, where a bare
+            // "+" would read as a space.
+            return Uri.EscapeDataString(FormatDateDropTime(datetime, datetime.Date.ToString("zzz")));
         }
         protected static string FormatDateDropTime(DateTime datetime, string timezoneOffset)
         {

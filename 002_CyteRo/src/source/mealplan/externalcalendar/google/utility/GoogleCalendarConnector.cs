@@ -26,8 +26,8 @@ namespace CyteRo.source.mealplan.externalcalendar.google.utility
         private static string _clientID = "YOUR_GOOGLE_CLIENT_ID";
         private static string _clientSecret = "YOUR_GOOGLE_CLIENT_SECRET";
         private static string _redirectURI = "urn:ietf:wg:oauth:2.0:oob";
-        private static string _tokenURI = "https://accounts.google.com/o/oauth2/token";
-        private static string _apiURI = "https://www.googleapis.com/calendar/v3/";
+        private static string _tokenURI { get { return Settings.Default.GoogleTokenURI; } }
+        private static string _apiURI { get { return Settings.Default.GoogleApiURI; } }
 
         private static GoogleCalendarConnector _me;
 

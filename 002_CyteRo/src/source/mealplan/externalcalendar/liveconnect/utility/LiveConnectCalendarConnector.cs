@@ -29,8 +29,8 @@ namespace CyteRo.source.mealplan.externalcalendar.liveconnect.utility
         private static string _clientSecret = "YOUR_CLIENT_SECRET";
         private static string _redirectURI = "https://login.live.com/oauth20_desktop.srf";
 
-        private static string _tokenURI = "https://login.live.com/oauth20_token.srf";
-        private static string _apiURI = "https://apis.live.net/v5.0/";
+        private static string _tokenURI { get { return Properties.Settings.Default.LiveConnectTokenURI; } }
+        private static string _apiURI { get { return Properties.Settings.Default.LiveConnectApiURI; } }
 
         internal static string ClientID
         {
