@@ -1155,6 +1155,14 @@ namespace CyteRo.ui.shopping {
         }
 
         public void SyncProcessed(SyncProcessedResultBean result) {
+            // A shopping list changed on another device is shown again from the database. The sync
+            // runs on a timer thread, so the page is reloaded on the UI thread.
+            if (result.Changes.Any(change => StringUtils.StartsWithIgnoreCase(change.Table, "shopping_list"))) {
+                this.Dispatcher.Invoke(new Action(() => {
+                    this.LoadSavedShoppingList();
+                    this.BuildAllStoresEntries();
+                }));
+            }
         }
 
         #endregion
