@@ -221,8 +221,8 @@ namespace CyteRo.ui.admin
                     break;
             }
 
-            // A null parent means a top-level folder. The folder joins the tree only after a
-            // successful save.
+            // A null parent means a top-level folder. The folder joins the tree once it is
+            // created, before the tree's order is saved.
             newFolder.Parent = selectedTreeItem;
             ShowFolderEditor(newFolder);
 
@@ -354,7 +354,8 @@ namespace CyteRo.ui.admin
                     result = RecipeDAO.CreateCategory((RecipeCategory)folder);
                     if (result)
                     {
-                        //save the folder tree
+                        //add the new folder to the tree, then save the folder tree
+                        (folder.Parent == null ? FolderList : folder.Parent.Children).Add(folder);
                         result = RecipeDAO.UpdateCategoryTree(FolderList);
                     }
                 }
@@ -371,7 +372,8 @@ namespace CyteRo.ui.admin
 
                     if (result)
                     {
-                        //save the folder tree
+                        //add the new folder to the tree, then save the folder tree
+                        (folder.Parent == null ? FolderList : folder.Parent.Children).Add(folder);
                         result = RecipeDAO.UpdateSourceTree(FolderList);
                     }
                 }
@@ -383,7 +385,7 @@ namespace CyteRo.ui.admin
 
                 if (folder.Parent == null)
                 {
-                    // Renamed folders are already in the tree, so only new ones are added.
+                    // Renamed folders are already in the tree, and new ones were added before the tree was saved.
                     if (!FolderList.Contains(folder))
                     {
                         FolderList.Add(folder);
@@ -632,6 +634,7 @@ namespace CyteRo.ui.admin
 
                     if (result)
                     {
+                        FlatList.Add(selectItem);
                         result = RecipeDAO.SaveDifficultiesOrder(FlatList);
                     }
                 }
@@ -644,6 +647,11 @@ namespace CyteRo.ui.admin
 
                 if (result)
                 {
+                    if (!FlatList.Contains(selectItem))
+                    {
+                        FlatList.Add(selectItem);
+                    }
+
                     result = RecipeDAO.SaveRangesOrder(RecipeViewMode.Price, FlatList);
                 }
             }
@@ -653,6 +661,11 @@ namespace CyteRo.ui.admin
 
                 if (result)
                 {
+                    if (!FlatList.Contains(selectItem))
+                    {
+                        FlatList.Add(selectItem);
+                    }
+
                     result = RecipeDAO.SaveRangesOrder(RecipeViewMode.PrepTime, FlatList);
                 }
             }

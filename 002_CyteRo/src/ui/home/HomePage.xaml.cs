@@ -2027,6 +2027,12 @@ namespace CyteRo.ui.home
 		{
             foreach (RecipeViewMode recipeViewModeValue in Enum.GetValues(typeof(RecipeViewMode)))
             {
+                // None is RecipeDAO's "no folder names" mode, not a way to view the tree.
+                if (recipeViewModeValue == RecipeViewMode.None)
+                {
+                    continue;
+                }
+
                 MenuItem recipeViewModeMenuItem = new MenuItem();
                 recipeViewModeMenuItem.Header = recipeViewModeValue.DisplayName();
                 recipeViewModeMenuItem.Click += new RoutedEventHandler(viewByMenuItem_Click);

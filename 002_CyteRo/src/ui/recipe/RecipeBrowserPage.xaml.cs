@@ -37,10 +37,9 @@ namespace CyteRo.ui.recipe
             BuildRecipes();
 
             _recipeViewModes = new List<string>();
-            // Category is the starting mode but is never offered in the organize-by list; nor are
-            // the modes without folders, since the folder tree needs a folder node type.
+            // Only the modes with folders are offered, since the folder tree needs a folder node type.
             foreach (RecipeViewMode e in System.Enum.GetValues(typeof(RecipeViewMode))) {
-                if (e != RecipeViewMode.Category && e.IsGrouping()) {
+                if (e.IsGrouping()) {
                     _recipeViewModes.Add(e.DisplayName());
                 }
             }
