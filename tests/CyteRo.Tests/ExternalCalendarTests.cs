@@ -161,6 +161,29 @@ namespace CyteRo.Tests
             Assert.Equal(new[] { tacos.ID, newSoup.ID }, MealEventIDs());
         }
 
+        [Theory, InlineData("GOOGLE"), InlineData("OUTLOOK")]
+        public void AnEventRunningPastBothEndsIsShownInAWeekAndKeptOnceOverSyncs(string provider)
+        {
+            server.Store.AddCalendar("Holidays").Add(new StoredEvent { Name = "Holiday", Start = new DateTimeOffset(new DateTime(2030, 2, 20)), End = new DateTimeOffset(new DateTime(2030, 4, 15)) });
+            Assert.True(Connect(provider));
+
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.True(Sync().Success);
+            }
+            Assert.Equal("Holiday", CalendarDAO.GetEvents(new DateTime(2030, 3, 10), new DateTime(2030, 3, 16), null, false).Single().Text);
+        }
+
+        [Fact]
+        public void AGoogleAllDayEventOverSeveralDaysKeepsItsLastDay()
+        {
+            server.Store.AddCalendar("Work").Add(new StoredEvent { Name = "Fair", Start = At(5, 0), End = At(8, 0), AllDay = true });
+            Assert.True(Connect("GOOGLE"));
+
+            Assert.True(Sync().Success);
+            Assert.Equal(At(8, 0).DateTime, LocalEvents().Single().EndDate);
+        }
+
         [Theory, InlineData("GOOGLE", "Google"), InlineData("OUTLOOK", "Outlook")]
         public void ReportsAFailedCall(string provider, string name)
         {

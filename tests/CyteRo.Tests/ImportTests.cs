@@ -53,6 +53,15 @@ namespace CyteRo.Tests
         }
 
         [Fact]
+        public void ABracketedSizeOfSeveralWordsKeepsItsSpaces()
+        {
+            RecipeIngredient ingredient = new RecipeIngredient();
+            ingredient.ReadFromText("1 (12 fl oz) can evaporated milk");
+
+            Assert.Equal(new[] { "fl oz", "can", "evaporated milk" }, new[] { ingredient.ScaleUom, ingredient.Uom, ingredient.IngredientName });
+        }
+
+        [Fact]
         public void AnImportedRecipeAlreadyStoredIsRecognised()
         {
             using (TestDatabase db = new TestDatabase())

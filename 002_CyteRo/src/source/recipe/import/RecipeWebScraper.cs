@@ -458,14 +458,8 @@ namespace CyteRo.source.recipe.import
 			{
 				try
 				{
-					string fullUrl = url;
-					// Only root-relative paths are completed with the page's scheme and host;
-					// other relative forms are passed as they stand to DownloadData.
-					if (StringUtils.StartsWith(url, "/"))
-					{
-						fullUrl = uri.Scheme + "://" + uri.Host + url;
-					}
-					byte[] bitmapData = webClient.DownloadData(fullUrl);
+					// Each address is resolved against the page's address.
+					byte[] bitmapData = webClient.DownloadData(new Uri(uri, url));
 
 					BitmapImage bmp = new BitmapImage();
 					bmp.BeginInit();

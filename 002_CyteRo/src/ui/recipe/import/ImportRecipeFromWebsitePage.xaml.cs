@@ -287,15 +287,21 @@ namespace CyteRo.ui.recipe.import
 
                                 foreach (String imageUrl in imageUrls)
                                 {
-                                    // An exception from any one address ends DoWork. The error
-                                    // check below then drops the whole batch, so no image from
-                                    // this paste is shown.
-                                    BitmapSource sourceImage = ImageUtility.GetImageFromURL(new Uri(imageUrl));
-                                    byte[] encodedImage = ImageUtility.EncodeImage(sourceImage, ".png");
-                                    // Each image is re-encoded as PNG with a height of at most
-                                    // 480. A 1200-pixel-tall image is asked for at 480, and a
-                                    // 300-pixel one at 300.
-                                    loadedImages.Add(ImageUtility.CreateImage(encodedImage, 0, System.Math.Min(sourceImage.PixelHeight, 480)));
+                                    // An address that fails is logged and skipped; the others
+                                    // are still shown.
+                                    try
+                                    {
+                                        BitmapSource sourceImage = ImageUtility.GetImageFromURL(new Uri(imageUrl));
+                                        byte[] encodedImage = ImageUtility.EncodeImage(sourceImage, ".png");
+                                        // Each image is re-encoded as PNG with a height of at most
+                                        // 480. A 1200-pixel-tall image is asked for at 480, and a
+                                        // 300-pixel one at 300.
+                                        loadedImages.Add(ImageUtility.CreateImage(encodedImage, 0, System.Math.Min(sourceImage.PixelHeight, 480)));
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        LogUtility.ProcessError(ex, false);
+                                    }
                                 }
 
                                 e.Result = loadedImages;

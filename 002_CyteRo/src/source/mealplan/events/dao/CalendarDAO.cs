@@ -25,8 +25,7 @@ namespace CyteRo.source.mealplan.events.dao {
     #region GetEvents
 
     /// <summary>
-    /// Returns events that start or end within the range, compared by date only. Events that span
-    /// the whole range but start and end outside it are not returned. Errors are logged and yield
+    /// Returns events that overlap the range, compared by date only. Errors are logged and yield
     /// whatever rows were read so far.
     /// </summary>
     public static ObservableCollection<CalendarEvent> GetEvents(DateTime startDate, DateTime endDate,
@@ -47,8 +46,8 @@ namespace CyteRo.source.mealplan.events.dao {
           sql.Append("       calendar_id, "); 
           sql.Append("       external_event_id ");
           sql.Append("from calendar_events ");
-          sql.Append("where (date(start_date) between date(@start_date) and date(@end_date) ");
-          sql.Append("        or date(end_date) between date(@start_date) and date(@end_date)) ");
+          sql.Append("where date(start_date) <= date(@end_date) ");
+          sql.Append("  and date(end_date) >= date(@start_date) ");
           if (externalOnly) {
             sql.Append("  and external_event_id is not null ");
           }

@@ -471,8 +471,8 @@ namespace CyteRo.source.recipe.common.beans
                             {
                                 // This loop always runs at least once. Without a bracket it takes
                                 // exactly one token. With a bracket it keeps taking tokens until
-                                // one ends in ')' or ']'. Tokens are appended to ScaleUom with no
-                                // space, so "(25 fl oz)" gives "floz". If the bracket never
+                                // one ends in ')' or ']'. Tokens are joined into ScaleUom with a
+                                // space, so "(25 fl oz)" gives "fl oz". If the bracket never
                                 // closes, Dequeue on the empty queue throws and the inner catch
                                 // ends the parse, leaving nothing for the name.
                                 do // for steaks [1 full packet, 25-oz]
@@ -486,7 +486,7 @@ namespace CyteRo.source.recipe.common.beans
                                             scaleQtyHasBrackts = false;
                                         }
                                     }
-                                    ScaleUom += tempScale;
+                                    ScaleUom = (ScaleUom + " " + tempScale).Trim();
                                 } while (scaleQtyHasBrackts);
                             }
                         }

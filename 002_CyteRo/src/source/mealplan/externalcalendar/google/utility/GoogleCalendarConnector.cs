@@ -659,11 +659,11 @@ namespace CyteRo.source.mealplan.externalcalendar.google.utility
                 GoogleCalendarEventsResponse response = LastRestResult.GetAsObject<GoogleCalendarEventsResponse>();
                 foreach (GoogleCalendarEvent googleCalendarEvent in response.Events)
                 {
-                    if (googleCalendarEvent.End.DateOnly.HasValue)
+                    if (googleCalendarEvent.End.DateOnly.HasValue && googleCalendarEvent.Start.Value.AddDays(1) == googleCalendarEvent.End.Value)
                     {
-                        // All-day end dates come back exclusive. Moving them back one day makes a
-                        // one-day event start and end on the same date, which the comparisons rely
-                        // on.
+                        // All-day end dates come back exclusive. Moving a one-day event's end back
+                        // one day makes it start and end on the same date, which the comparisons
+                        // rely on.
                         googleCalendarEvent.End.DateOnly = googleCalendarEvent.End.Value.AddDays(-1);
                     }
 
