@@ -1,9 +1,11 @@
 using System.Linq;
 using CyteRo.source.common.beans;
+using CyteRo.source.recipe.common.beans;
 using CyteRo.source.recipe.ingredients.dao;
 using CyteRo.source.shopping.purchasinginfo.beans;
 using CyteRo.source.shopping.purchasinginfo.dao;
 using CyteRo.source.shopping.shoppinglist.beans;
+using CyteRo.source.shopping.shoppinglist.dao;
 using Xunit;
 
 namespace CyteRo.Tests
@@ -39,6 +41,26 @@ namespace CyteRo.Tests
 
                 Assert.True(PurchasingInfoDAO.DeletePurchasingConversion(line.PurchasingConversionID));
                 Assert.Empty(PurchasingInfoDAO.GetPurchasingConversions());
+            }
+        }
+
+        [Fact]
+        public void ThePackagedQuickLinkSavesItsUnit()
+        {
+            using (new TestDatabase())
+            {
+                Recipe soup = Data.NewRecipe("Soup", r => r.Ingredients.Add(Data.Line("2", "cup", "Broth")));
+                ShoppingListEntry entry = new ShoppingListEntry(new ShoppingListStore(), ShoppingListDAO.CompileShoppingListEntriesFromRecipe(new ShoppingListRecipe { RecipeID = soup.ID }).Single());
+                // As the purchasing info page opens for the entry, takes the "pkg" link and saves.
+                PurchasingUom unit = new PurchasingUom { IngredientID = entry.IngredientID, IngredientName = entry.IngredientName };
+                PurchasingConversion conversion = new PurchasingConversion { IngredientID = entry.IngredientID, RecipeScaleQty = entry.ScaleQty, RecipeScaleUomID = entry.ScaleUomID, RecipeUomID = entry.UomID, QtyOfRecipeUomInPurchaseUom = 4 };
+                QuickLink pkg = PurchasingInfoDAO.GetPurchaseInfoQuickLinks(entry).Single(q => q.PurchaseUom == "pkg");
+                unit.Uom = pkg.PurchaseUom;
+                unit.ScaleQty = pkg.PurchaseScaleQty;
+                unit.ScaleUom = pkg.PurchaseScaleUom;
+                Assert.True(PurchasingInfoDAO.SavePurchasingInfo(unit, conversion));
+
+                Assert.Equal("pkg", IngredientDAO.GetPurchaseUomsForIngredient(entry.IngredientID).Single().Uom);
             }
         }
 

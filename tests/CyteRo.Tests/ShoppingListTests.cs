@@ -128,6 +128,38 @@ namespace CyteRo.Tests
         }
 
         [Fact]
+        public void OnANewDatabaseAnAddedRecipeIsFiledUnderItsDepartmentsAndSaved()
+        {
+            using (new TestDatabase())
+            {
+                Assert.True(IngredientDAO.SaveIngredient(new Ingredient { Name = "Flour", DepartmentName = "Baking" }));
+                Recipe bread = Data.NewRecipe("Bread", r =>
+                {
+                    r.Ingredients.Add(Data.Line("2", "cup", "Flour"));
+                    r.Ingredients.Add(Data.Line("1", "each", "Egg"));
+                });
+                // As the page opens with no saved list, takes its store, adds the recipe and saves.
+                ShoppingListPageState state = ShoppingListDAO.GetSavedShoppingList();
+                ShoppingListStore aldi = Aldi();
+                state.Store1.ID = aldi.ID;
+                state.Store1.Name = aldi.Name;
+                ShoppingListRecipe recipe = new ShoppingListRecipe { RecipeID = bread.ID };
+                state.Recipes.Add(recipe);
+                ObservableCollection<ShoppingListEntry> added = new ObservableCollection<ShoppingListEntry>(
+                    ShoppingListDAO.CompileShoppingListEntriesFromRecipe(recipe).Select(i => new ShoppingListEntry(state.Store1, i)));
+                foreach (ShoppingListEntry entry in added)
+                {
+                    state.Store1.Entries.Add(entry);
+                }
+                ShoppingListDAO.GroupEntriesIntoDepartments(state.Store1.EntriesByDept, added);
+                Assert.True(ShoppingListDAO.SaveShoppingList(state));
+
+                Assert.Equal(new[] { "Baking:2 cup Flour", "Other:1 each Egg" },
+                    ShoppingListDAO.GetSavedShoppingList().Store1.Entries.Select(e => e.DepartmentName + ":" + e.EntryText));
+            }
+        }
+
+        [Fact]
         public void RemindMeItemsSaveWithTheirDepartmentAndDelete()
         {
             using (new TestDatabase())

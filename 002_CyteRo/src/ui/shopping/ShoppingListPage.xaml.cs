@@ -762,18 +762,17 @@ namespace CyteRo.ui.shopping {
         }
 
         /// <summary>
-        /// Picking the same store in both boxes clears the second box instead of saving, and that
-        /// clearing raises this handler again. Otherwise the changed store's departments are
-        /// reordered, both store choices are saved and the entries are redistributed.
+        /// Picking the same store in both boxes first clears the second box, and that clearing
+        /// raises this handler again. Then the changed store's departments are reordered, both
+        /// store choices are saved and the entries are redistributed.
         /// </summary>
         void groceryStoreComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             if(object.Equals(groceryStore1ComboBox.SelectedValue, groceryStore2ComboBox.SelectedValue)) {
                 this.DisableStore2();
-            } else {
-                this.ReorderDepartmentsToStoreOrder((ComboBox)sender);
-                GroceryStoreDAO.SavePreferredStores(this.Store1, this.Store2);
-                this.RedistributeEntriesToStores();
             }
+            this.ReorderDepartmentsToStoreOrder((ComboBox)sender);
+            GroceryStoreDAO.SavePreferredStores(this.Store1, this.Store2);
+            this.RedistributeEntriesToStores();
         }
 
         /// <summary>
@@ -1177,7 +1176,7 @@ namespace CyteRo.ui.shopping {
             savedState.GroceryStores = this.GroceryStores;
             savedState.Departments = this.Departments;
             this.LoadShoppingListState(savedState);
-            this.SavedState = savedState;
+            this.SavedState = ShoppingListDAO.Clone(savedState);
         }
 
         #region Add Recipe To Shopping List
@@ -1201,8 +1200,8 @@ namespace CyteRo.ui.shopping {
 
         /// <summary>
         /// Each ingredient is merged into the first existing entry whose CanAdd accepts it. The
-        /// rest become new Store1 entries, are grouped into departments, and then move to Store2
-        /// when a Store2 preference matches.
+        /// rest become new Store1 entries, are grouped into departments, and then, only when two
+        /// stores are shown and both are selected, move to Store2 when a Store2 preference matches.
         /// </summary>
         private void AddRecipeToShoppingList(RecipeItem recipeItem) {
             ShoppingListRecipe shoppingListRecipe = ShoppingListDAO.BuildShoppingListRecipe(recipeItem);
@@ -1232,7 +1231,8 @@ namespace CyteRo.ui.shopping {
             }
             ShoppingListDAO.GroupEntriesIntoDepartments(this.Store1.EntriesByDept, newEntries);
 
-            List<StoreIngredientPreference> preferences = GroceryStoreDAO.GetStore2Preferences(this.Store1.ID, this.Store2.ID);
+            List<StoreIngredientPreference> preferences = StringUtils.IsNotEmpty(this.Store1.ID) && StringUtils.IsNotEmpty(this.Store2.ID) && this.IsStoreCount2
+                ? GroceryStoreDAO.GetStore2Preferences(this.Store1.ID, this.Store2.ID) : new List<StoreIngredientPreference>();
             foreach (ShoppingListEntry entry in newEntries) {
                 foreach (StoreIngredientPreference preference in preferences) {
                     if (preference.Matches(entry)) {

@@ -410,6 +410,7 @@ namespace CyteRo.source.shopping.purchasinginfo.dao
             quickLink.Name = "standard packaged ingredient uom";
             quickLink.PurchaseUom = "pkg";
             quickLink.FullUomHandleEaches = "pkg";
+            quickLink.PurchaseScaleQty = new Quantity();
             // No conversion quantity is set here, so the number of recipe units per package is
             // left for the user.
             quickLinks.Add(quickLink);

@@ -818,8 +818,8 @@ namespace CyteRo.source.shopping.shoppinglist.dao
                         }
                     }
                 }
-                // A store that was not found is replaced with an empty ShoppingListStore, so
-                // callers can read Store1 and Store2 without a null check.
+                // A store that was not found is replaced with an empty ShoppingListStore with its
+                // departments, so callers can read Store1 and Store2 and file entries into them.
                 if (state.Store1 != null)
                 {
                     PopulateSavedShoppingList(state.Store1);
@@ -827,6 +827,7 @@ namespace CyteRo.source.shopping.shoppinglist.dao
                 else
                 {
                     state.Store1 = new ShoppingListStore();
+                    state.Store1.GroupEntriesByDepartment();
                 }
                 if (state.Store2 != null)
                 {
@@ -835,6 +836,7 @@ namespace CyteRo.source.shopping.shoppinglist.dao
                 else
                 {
                     state.Store2 = new ShoppingListStore();
+                    state.Store2.GroupEntriesByDepartment();
                 }
                 state.Recipes = GetShoppingListRecipes();
             }

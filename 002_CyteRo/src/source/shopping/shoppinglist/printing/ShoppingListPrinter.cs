@@ -95,8 +95,8 @@ namespace CyteRo.source.shopping.shoppinglist.printing {
 		}
 		
 		/// <summary>
-		/// Here the check is on department count rather than entry count, unlike the department
-		/// print.
+		/// Store 1 is checked on department count; store 2, as in the department print, prints
+		/// only when it has entries.
 		/// </summary>
 		public void PrintLoose(ObservableCollection<ShoppingListRecipe> recipes, ShoppingListStore store1, ShoppingListStore store2, bool showSources) {
 			this.dialog = new System.Windows.Controls.PrintDialog();
@@ -109,7 +109,7 @@ namespace CyteRo.source.shopping.shoppinglist.printing {
 			if( store1.EntriesByDept.Count > 0 ) {
 				PrintLoose(recipes, store1, showSources);
 			}
-			if( store2.EntriesByDept.Count > 0 ) {
+			if( store2.Entries.Count > 0 ) {
 				PrintLoose(recipes, store2, showSources);
 			}
 		}
