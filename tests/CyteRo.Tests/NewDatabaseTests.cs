@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Runtime.CompilerServices;
+using CyteRo.Properties;
+using CyteRo.source.common.utility;
 using Xunit;
 
 namespace CyteRo.Tests
@@ -72,6 +74,33 @@ namespace CyteRo.Tests
             {
                 SQLiteConnection.ClearAllPools();
                 File.Delete(built);
+            }
+        }
+
+        [Fact]
+        public void AFirstCloudDatabaseIsMadeInTheDropboxFolderAndOpensCloudSynced()
+        {
+            // Dropbox's info.json (read under ApplicationData, which Mono takes from XDG_CONFIG_HOME)
+            // names a Dropbox folder that holds no CyteRo folder yet.
+            string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string root = Path.Combine(Path.GetTempPath(), "cytero-dropbox-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "Dropbox"));
+            File.WriteAllText(Path.Combine(root, "Dropbox", "info.json"), "{\"personal\":{\"path\":\"" + Path.Combine(root, "Box") + "\"}}");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+            try
+            {
+                // The wizard's cloud choice: the template copied to the typed name there, then opened.
+                string path = CommonUtility.GetDropboxApplicationFolder() + "\\My Meal Plan.db";
+                new FileInfo(TestDatabase.TemplatePath).CopyTo(path, true);
+                Settings.Default.DatabasePath = path;
+                Assert.True(VersionUtility.CheckAndMaybeUpgradeFileVersion(ref path, null));
+                Assert.True(CommonUtility.IsDatabaseCloudSynced());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+                SQLiteConnection.ClearAllPools();
+                Directory.Delete(root, true);
             }
         }
     }

@@ -89,6 +89,43 @@ namespace CyteRo.Tests
             return (bool)process.Invoke(SyncTask.GetInstance(), new object[] { new FileInfo(log), result });
         }
 
+        /// <summary>
+        /// CommonUtility.OpenDatabase, as File > Open and the start call it.
+        /// </summary>
+        private static bool Open(string path)
+        {
+            MethodInfo open = typeof(CommonUtility).GetMethod("OpenDatabase", BindingFlags.NonPublic | BindingFlags.Static);
+            return (bool)open.Invoke(null, new object[] { path, null });
+        }
+
+        [Fact]
+        public void EachDatabasesChangesGoOutUnderItsOwnName()
+        {
+            using (TestDatabase home = new TestDatabase())
+            using (TestDatabase cabin = new TestDatabase())
+            {
+                Func<string[]> finished = OpenInCloud(home);
+                string homePath = Settings.Default.DatabasePath;
+                string cabinPath = CommonUtility.GetDropboxApplicationFolder() + "\\Cabin.db";
+                File.Copy(cabin.FilePath, cabinPath, true);
+
+                Assert.True(Open(homePath));
+                Assert.NotNull(CommonDAO.CreateUom("dash"));
+                Assert.True(Open(cabinPath));
+                Assert.NotNull(CommonDAO.CreateUom("pinch"));
+
+                SyncFileBean[] logs = finished().OrderBy(f => f).Select(f => new SyncFileBean(f)).ToArray();
+                Assert.Equal(new[] { "My Meal Plan.db", "Cabin.db" }, logs.Select(l => l.Database));
+                Assert.Contains("'dash'", logs[0].Sql);
+                Assert.DoesNotContain("'pinch'", logs[0].Sql);
+                Assert.Contains("'pinch'", logs[1].Sql);
+                // Each database has its own log marked processed, so it does not replay it.
+                Assert.Equal("P", Data.Scalar("select status from sync_processed_files where filename = ?", logs[1].Filename));
+                Settings.Default.DatabasePath = homePath;
+                Assert.Equal("P", Data.Scalar("select status from sync_processed_files where filename = ?", logs[0].Filename));
+            }
+        }
+
         [Fact]
         public void AChangeIsRecordedAndReplaysIntoAnotherCopy()
         {

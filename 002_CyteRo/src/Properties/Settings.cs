@@ -193,5 +193,16 @@ namespace CyteRo.Properties
             get { return (string)this["LiveConnectApiURI"]; }
             set { this["LiveConnectApiURI"] = value; }
         }
+
+        /// <summary>
+        /// Address of the update server, ending in '/': app_version.xml there names the latest version
+        /// and its file under files/. A run can point it at a local folder (README: stubs/UpdateServer).
+        /// </summary>
+        [UserScopedSetting, DefaultSettingValue("http://www.updates.example/")]
+        public string UpdateURI
+        {
+            get { return (string)this["UpdateURI"]; }
+            set { this["UpdateURI"] = value; }
+        }
     }
 }

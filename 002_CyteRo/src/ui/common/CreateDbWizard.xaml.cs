@@ -188,6 +188,12 @@ namespace CyteRo.ui.common
                 // reached after the overwrite prompt or the cloud existence check.
                 f.CopyTo(filepath, true);
 
+                // The open database's change log is finished first, as CommonUtility.OpenDatabase
+                // does, so its changes go out under its own name.
+                if (CommonUtility.IsDatabaseAvailable)
+                {
+                    SQLiteReplicationUtility.GetCurrentReplicationFilename();
+                }
                 // The new path is saved before loading so the next startup opens this catalogue.
                 Settings.Default.DatabasePath = filepath;
                 Settings.Default.Save();

@@ -662,6 +662,11 @@ namespace CyteRo.ui.home
 					// dispatcher.
 					SyncTimer = new Timer(SyncTask.Sync, null, 0, 20000);
 				}
+				else
+				{
+					// Restarts the timer that opening a local database stopped below.
+					SyncTimer.Change(0, 20000);
+				}
 				// A listener is added on every load whether or not a timer was just created.
 				// Leaving removes it again on navigation or close.
 				SyncTask.AddListener(this);

@@ -355,6 +355,11 @@ namespace CyteRo.source.common.tasks
         {
             Log.d(TAG, "Starting PurgeOrphanedAcks...");
             DirectoryInfo incomingFolder = new DirectoryInfo(SyncTask.SYNC_REMOTE_INCOMING_FOLDER);
+            // Without the sync folder (not in Dropbox, or not synced yet) there are no ACKs to purge.
+            if (!incomingFolder.Exists)
+            {
+                return;
+            }
 
             foreach (DirectoryInfo subfolder in incomingFolder.EnumerateDirectories())
             {
@@ -537,8 +542,8 @@ namespace CyteRo.source.common.tasks
             // Dates are written in a fixed invariant pattern such as 2024-01-31 13:05:00,
             // independent of the UI culture.
             String dateFormat = "yyyy-MM-dd HH:mm:ss";
-            String lastSyncAttempt = Settings.Default.LastSyncAttempt.ToString(dateFormat);
-            String lastSyncSuccess = Settings.Default.LastSyncSuccess.ToString(dateFormat);           
+            String lastSyncAttempt = Settings.Default.LastSyncAttempt.ToString(dateFormat, System.Globalization.CultureInfo.InvariantCulture);
+            String lastSyncSuccess = Settings.Default.LastSyncSuccess.ToString(dateFormat, System.Globalization.CultureInfo.InvariantCulture);           
             FileInfo deviceFile = new FileInfo(SyncTask.DEVICES_FOLDER + "\\" + deviceID + ".txt");
             Directory.CreateDirectory(deviceFile.DirectoryName);
             using (StreamWriter writer = new StreamWriter(deviceFile.FullName, true))

@@ -91,6 +91,12 @@ namespace CyteRo.source.common.utility
                 // VersionUtility has logged it.
                 return false;
             }
+            // The open database's change log is finished, and marked processed in it, before
+            // another becomes the open one, so each goes out under its own database's name.
+            if (IsDatabaseAvailable)
+            {
+                SQLiteReplicationUtility.GetCurrentReplicationFilename();
+            }
             Settings.Default.DatabasePath = filePath;
             Settings.Default.Save();
             IsDatabaseAvailable = true;
@@ -151,7 +157,8 @@ namespace CyteRo.source.common.utility
         public static String GetDropboxApplicationFolder()
         {
             String dropboxFolder = GetDropboxFolder();
-            return dropboxFolder == null ? null : dropboxFolder + "\\CyteRo";
+            // Made when first asked for, so a first database can be copied or moved into it.
+            return dropboxFolder == null ? null : Directory.CreateDirectory(dropboxFolder + "\\CyteRo").FullName;
         }
 
         public static String GetNonDropboxStorageFolder()

@@ -44,7 +44,7 @@ namespace CyteRo.source.common.utility
             XmlTextReader xmlTextReader = null;
             try
             {
-                xmlTextReader = new XmlTextReader("http://www.updates.example/app_version.xml");
+                xmlTextReader = new XmlTextReader(Settings.Default.UpdateURI + "app_version.xml");
                 xmlTextReader.DtdProcessing = DtdProcessing.Ignore;
                 xmlTextReader.XmlResolver = null;
 
@@ -137,7 +137,7 @@ namespace CyteRo.source.common.utility
 
         private void DownloadAndInstallNewVersion()
         {
-            string downloadFilename = "http://www.updates.example/files/" + filename;
+            string downloadFilename = Settings.Default.UpdateURI + "files/" + filename;
             string saveFilename = null;
 
             try

@@ -213,7 +213,9 @@ namespace CyteRo.source.common.utility
         {
             using (SQLiteConnection conn = CommonUtility.GetConnection(fileName))
             {
-                using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
+                // The steps were written for SQLite's older ALTER TABLE ... RENAME, which does not
+                // check the views that name the tables being dropped and renamed.
+                using (SQLiteCommand cmd = new SQLiteCommand("PRAGMA legacy_alter_table = ON;\r\n" + sql, conn))
                 {
                     cmd.ExecuteNonQuery();
                 }
