@@ -254,6 +254,13 @@ namespace CyteRo.ui.shopping {
             set { if (value) { this.SetAndSaveDefaultStoreCount(2); } }
         }
 
+        /// <summary>
+        /// Entries go to store 2 only when two stores are shown and both are selected.
+        /// </summary>
+        private bool IsStore2InUse {
+            get { return StringUtils.IsNotEmpty(this.Store1.ID) && StringUtils.IsNotEmpty(this.Store2.ID) && this.IsStoreCount2; }
+        }
+
         public ObservableCollection<ShoppingListEntry> AllStoresEntries {
             get { return _allStoresEntries; }
             set {
@@ -830,7 +837,7 @@ namespace CyteRo.ui.shopping {
                 this.MoveEntry(entry, this.Store2, this.Store1);
             }
             // step 2 if 2 stores selected sort entries and move store 2's entries to store 2
-            if (CyteRo.source.common.utility.StringUtils.IsNotEmpty(this.Store1.ID) && CyteRo.source.common.utility.StringUtils.IsNotEmpty(this.Store2.ID) && this.IsStoreCount2) {
+            if (this.IsStore2InUse) {
                 // Preferences are read once for the whole pass.
                 List<StoreIngredientPreference> preferences = GroceryStoreDAO.GetStore2Preferences(this.Store1.ID, this.Store2.ID);
                 // Iterates a copy for the same reason, since MoveEntry removes from
@@ -1231,7 +1238,7 @@ namespace CyteRo.ui.shopping {
             }
             ShoppingListDAO.GroupEntriesIntoDepartments(this.Store1.EntriesByDept, newEntries);
 
-            List<StoreIngredientPreference> preferences = StringUtils.IsNotEmpty(this.Store1.ID) && StringUtils.IsNotEmpty(this.Store2.ID) && this.IsStoreCount2
+            List<StoreIngredientPreference> preferences = this.IsStore2InUse
                 ? GroceryStoreDAO.GetStore2Preferences(this.Store1.ID, this.Store2.ID) : new List<StoreIngredientPreference>();
             foreach (ShoppingListEntry entry in newEntries) {
                 foreach (StoreIngredientPreference preference in preferences) {
