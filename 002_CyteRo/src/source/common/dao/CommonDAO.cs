@@ -383,8 +383,9 @@ namespace CyteRo.source.common.dao
                 }
                 catch (Exception e)
                 {
-                    // A failed sequence update is only logged, and the ID is still returned.
+                    // A failed sequence update is logged and rethrown, so no ID is returned.
                     LogUtility.ProcessError(e);
+                    throw;
                 }
             }
 
