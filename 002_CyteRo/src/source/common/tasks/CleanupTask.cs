@@ -621,7 +621,11 @@ namespace CyteRo.source.common.tasks
                             {
                                 // The first primary-key column is used. A table with no primary
                                 // key is skipped.
-                                DataTable primaryKeys = columns.AsEnumerable().Where(row => row.Field<String>("TABLE_NAME") == tableName && row.Field<Boolean>("PRIMARY_KEY")).CopyToDataTable();
+                                DataTable primaryKeys = columns.Clone();
+                                foreach (DataRow pkRow in columns.AsEnumerable().Where(row => row.Field<String>("TABLE_NAME") == tableName && row.Field<Boolean>("PRIMARY_KEY")))
+                                {
+                                    primaryKeys.ImportRow(pkRow);
+                                }
                                 if (primaryKeys.Rows.Count > 0)
                                 {
                                     primaryKey = (String)primaryKeys.Rows[0]["COLUMN_NAME"];
