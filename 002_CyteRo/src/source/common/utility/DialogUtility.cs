@@ -242,7 +242,7 @@ namespace CyteRo.source.common.utility {
 			// Passing true asks for file and line information, which exists only when symbol files
 			// are deployed; without them the line reads as 0.
 			StackTrace t = new StackTrace(e, true);
-			foreach (StackFrame f in t.GetFrames()) {
+			foreach (StackFrame f in t.GetFrames() ?? new StackFrame[0]) {
 				System.Reflection.MethodBase m = f.GetMethod();
 				// Reports the first frame inside the application's own namespace and skips
 				// framework frames. A frame whose method has no declaring type or namespace would
