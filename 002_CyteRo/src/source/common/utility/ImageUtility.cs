@@ -194,15 +194,15 @@ namespace CyteRo.source.common.utility
                 dpi = 96;
                 int width = bitmapImage.PixelWidth;
                 int height = bitmapImage.PixelHeight;
-                // The stride assumes 4 bytes per pixel, whatever the decoded Format is. For a
-                // 100x50 image that is a stride of 400 and a buffer of 20000 bytes.
-                int stride = width * 4;
+                // The stride follows the bits per pixel of the decoded Format, rounded up to
+                // whole bytes. For a 100x50 image at 32 bits that is a stride of 400.
+                int stride = (width * bitmapImage.Format.BitsPerPixel + 7) / 8;
                 byte[] pixelData = new byte[stride * height];
                 bitmapImage.CopyPixels(pixelData, stride, 0);
                 // The same pixels are rebuilt with 96 DPI, so a 300 DPI image keeps its pixel size
-                // but is laid out at 96 DPI. The palette is passed as null.
+                // but is laid out at 96 DPI. The palette of the decoded image is passed on.
                 BitmapSource img2 = BitmapSource.Create(width, height, dpi, dpi,
-                                              bitmapImage.Format, null, pixelData, stride);
+                                              bitmapImage.Format, bitmapImage.Palette, pixelData, stride);
                 img2.Freeze();
                 return img2;
             }
