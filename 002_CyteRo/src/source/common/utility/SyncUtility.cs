@@ -38,9 +38,9 @@ namespace CyteRo.source.common.utility {
 			DirectoryInfo dir = new DirectoryInfo(CommonUtility.GetDropboxApplicationFolder() + "\\devices");
 			FileInfo file = new FileInfo(dir.FullName + "\\" + syncId + ".txt");
 			if (file.Exists) {
-				// Splitting only on LF leaves a trailing CR on CRLF files. The CR stays in the
-				// text fields, and it makes the exact date format below fail to parse.
-				string[] fileData = File.ReadAllText(file.FullName).Split('\n');
+				// Splitting on both CR and LF handles either line ending; the empty entries this
+				// yields on CRLF files match no field.
+				string[] fileData = File.ReadAllText(file.FullName).Split('\r', '\n');
 				foreach (string data in fileData) {
 					if (StringUtils.StartsWithIgnoreCase(data, "TYPE: ")) {
 						device.Type = StringUtils.SubstringAfterIgnoreCase(data, "TYPE: ");
