@@ -36,10 +36,10 @@ namespace CyteRo.source.common.validators
                     //IE 2 1/2, parts[0] = 2, parts[1]=1/2
                     if (str.Contains(" "))
                     {
-                        // Only the first two space-separated parts are looked at. Extra tokens
-                        // such as "2 1/2 x" are never checked.
-                        string[] parts = str.Split(' ');
-                        if (!Int32.TryParse(parts[0], out num))
+                        // Exactly two space-separated parts are allowed. Extra tokens
+                        // such as "2 1/2 x" are rejected.
+                        string[] parts = str.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (parts.Length != 2 || !Int32.TryParse(parts[0], out num))
                         {
                             return new ValidationResult(false, "Value must be a valid number.  You can use a decimal point or a slash '/' for fractions.");
                         }
@@ -48,18 +48,21 @@ namespace CyteRo.source.common.validators
                     }
                 
                     string[] fractionParts = str.Split('/');
-                    // A denominator of exactly "0", or a string with more than one slash, skips
-                    // these checks and is accepted as valid.
-                    if (fractionParts.Length == 2 && fractionParts[1] != "0")
+                    // A zero denominator, or a string with more than one slash, is not valid.
+                    if (fractionParts.Length == 2)
                     {
                         if (!Int32.TryParse(fractionParts[0], out num))
                         {
                             return new ValidationResult(false, "Value must be a valid number.  You can use a decimal point or a slash '/' for fractions.");
                         }
-                        if (!Int32.TryParse(fractionParts[1], out num))
+                        if (!Int32.TryParse(fractionParts[1], out num) || num == 0)
                         {
                             return new ValidationResult(false, "Value must be a valid number.  You can use a decimal point or a slash '/' for fractions.");
                         }
+                    }
+                    else
+                    {
+                        return new ValidationResult(false, "Value must be a valid number.  You can use a decimal point or a slash '/' for fractions.");
                     }
                 }
                 else if (str.Contains("."))
