@@ -157,7 +157,10 @@ namespace CyteRo.source.mealplan.externalcalendar.common.utility
 
             // Must run before CalendarProvider is cleared, because GetConnector depends on that
             // setting.
-            GetConnector().Disconnect();
+            if (wasConnected)
+            {
+                GetConnector().Disconnect();
+            }
 
             //clear database values
             CalendarProvider = null;
