@@ -506,8 +506,7 @@ namespace CyteRo.source.mealplan.externalcalendar.google.utility
         #region Calendar operations
 
         /// <summary>
-        /// Returns false only when the calendar list fails. An event fetch that fails leaves that
-        /// calendar's Events null, which the sync treats as no events.
+        /// Returns false when the calendar list or the event fetch for any calendar fails.
         /// </summary>
         public bool PopulateGoogleCalendars(DateTime startDate, DateTime endDate)
         {
@@ -543,6 +542,10 @@ namespace CyteRo.source.mealplan.externalcalendar.google.utility
                 //
 
                 googleCalendar.Events = GetCalendarEvents(googleCalendar, startDate, endDate);
+                if (googleCalendar.Events == null)
+                {
+                    return false;
+                }
             }
 
             return true;
