@@ -451,8 +451,8 @@ namespace CyteRo.source.mealplan.externalcalendar.liveconnect.utility
         /// <summary>
         /// Sorts calendars by name: one named MEAL_PLAN_CALENDAR_NAME, case ignored, becomes
         /// MealPlanCalendar, and the rest are mirrored locally. Events are fetched for every
-        /// calendar. A null event list, from a failed fetch, is skipped by later loops and not
-        /// treated as an error.
+        /// calendar. A failed event fetch for any calendar makes this return false, like a failed
+        /// calendar fetch.
         /// </summary>
         public bool PopulateOutlookCalendars(DateTime startDate, DateTime endDate)
         {
@@ -475,6 +475,10 @@ namespace CyteRo.source.mealplan.externalcalendar.liveconnect.utility
                     OutlookCalendars.Add(calendar);
                 }
                 calendar.Events = GetCalendarEvents(calendar, startDate, endDate);
+                if (calendar.Events == null)
+                {
+                    return false;
+                }
             }
             return true;
         }
