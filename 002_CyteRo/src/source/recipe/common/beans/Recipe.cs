@@ -521,6 +521,7 @@ namespace CyteRo.source.recipe.common.beans
         if(_difficultyID != value) {
           _difficultyID = value;
           NotifyPropertyChanged("DifficultyID");
+          NotifyPropertyChanged("HasDifficulty");
         }
       }
     }
