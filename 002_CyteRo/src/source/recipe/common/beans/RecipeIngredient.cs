@@ -162,6 +162,7 @@ namespace CyteRo.source.recipe.common.beans
                 {
                     this._ingredientName = value;
                     NotifyPropertyChanged("IngredientName");
+                    NotifyPropertyChanged("DisplayText");
                 }
             }
         }
@@ -204,6 +205,7 @@ namespace CyteRo.source.recipe.common.beans
                 {
                     this._uom = value;
                     NotifyPropertyChanged("Uom");
+                    NotifyPropertyChanged("DisplayText");
                 }
             }
         }
@@ -216,6 +218,7 @@ namespace CyteRo.source.recipe.common.beans
                 {
                     this._scaleQty = value;
                     NotifyPropertyChanged("ScaleQty");
+                    NotifyPropertyChanged("DisplayText");
                 }
             }
         }
@@ -240,6 +243,7 @@ namespace CyteRo.source.recipe.common.beans
                 {
                     this._scaleUom = value;
                     NotifyPropertyChanged("ScaleUom");
+                    NotifyPropertyChanged("DisplayText");
                 }
             }
         }
@@ -252,6 +256,7 @@ namespace CyteRo.source.recipe.common.beans
                 {
                     this._preparation = value;
                     NotifyPropertyChanged("Preparation");
+                    NotifyPropertyChanged("DisplayText");
                 }
             }
         }
