@@ -2219,6 +2219,7 @@ namespace CyteRo.source.recipe.common.dao
                         else
                         {
                             trans.Rollback();
+                            return false;
                         }
                     }
                 }
@@ -2296,6 +2297,7 @@ namespace CyteRo.source.recipe.common.dao
                         else
                         {
                             trans.Rollback();
+                            return false;
                         }
                     }
                 }
