@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 using System.Collections.ObjectModel;
 using CyteRo.source.common.utility;
 using CyteRo.source.recipe.import.beans;
@@ -37,7 +38,7 @@ namespace CyteRo.source.recipe.import {
     private static double? GetDouble(XmlNode node, XmlNamespaceManager namespageManager, string childNodeName) {
       string text = node.SelectSingleNode("descendant::nmcd:" + childNodeName, namespageManager).InnerText;
       return (StringUtils.IsNotEmpty(text))
-             ? double.Parse(text)
+             ? double.Parse(text, CultureInfo.InvariantCulture)
              : (double?) null;
     }
 
