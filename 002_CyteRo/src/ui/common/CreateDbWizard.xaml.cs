@@ -130,6 +130,13 @@ namespace CyteRo.ui.common
                     return;
                 }
 
+                if (cloudSyncFilenameTextBox.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                {
+                    DialogUtility.ShowError("Please enter a name for your recipe catalog that contains only characters allowed in a file name");
+                    cloudSyncFilenameTextBox.Focus();
+                    return;
+                }
+
                 // For the cloud path the file always goes into the Dropbox application folder with
                 // ".db" appended. For example, "My Meal Plan" becomes <dropbox folder>\My Meal
                 // Plan.db.
@@ -146,7 +153,7 @@ namespace CyteRo.ui.common
             }
             else if (dontCloudSyncRadioButton.IsChecked.Value)
             {
-                if (StringUtils.IsEmpty(nonCloudSyncFilenameTextBox.Text))
+                if (StringUtils.IsEmpty(nonCloudSyncFilenameTextBox.Text) || nonCloudSyncFilenameTextBox.Text.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                 {
                     DialogUtility.ShowError("Please select the location to save your recipe catalog");
                     nonCloudSyncFilenameTextBox.Focus();
