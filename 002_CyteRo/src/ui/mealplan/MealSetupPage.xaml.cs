@@ -213,6 +213,7 @@ namespace CyteRo.ui.mealplan {
 				// Null when the press is not on an item, such as on the scroll bar or empty space.
 				// No drag is armed then.
 				sourceItemContainer = sourceItemsControl.ContainerFromElement(ov) as FrameworkElement;
+				draggedData = null;
 
 				if (sourceItemContainer != null) {
 
