@@ -43,10 +43,10 @@ namespace CyteRo.ui.mealplan.externalcalendar
             // before the redirect are ignored.
             if (e.Uri.Query.Contains("code="))
             {
-                // The token is whatever follows the last "code=", so extra query parameters after
-                // it would be included.
-                string token = StringUtils.SubstringAfterLastIgnoreCase(e.Uri.Query,
-                            "code=");
+                // The token is whatever follows the last "code=", up to the next query parameter. It
+                // stays URL-encoded, as the token request puts it back into a query string.
+                string token = StringUtils.SubstringBeforeIgnoreCase(StringUtils.SubstringAfterLastIgnoreCase(e.Uri.Query,
+                            "code="), "&");
 
                 LiveConnectCalendarConnector.GetInstance().AuthorizationCode = token;
                 Close();
