@@ -504,6 +504,7 @@ namespace CyteRo.ui.shopping {
                 entry.OnHandQuantity = entry.SourceQuantity;
             } else {
                 entry.Store.Entries.Remove(entry);
+                this.AllStoresEntries.Remove(entry);
                 foreach (ShoppingListDepartment dept in entry.Store.EntriesByDept) {
                     if (dept.Entries.Remove(entry)) {
                         break;
@@ -644,8 +645,8 @@ namespace CyteRo.ui.shopping {
         }
 
         /// <summary>
-        /// Prompts when the list was never saved or differs from the last save. Cancel keeps the
-        /// page open; any other answer removes the sync listener and the menu items added in
+        /// Prompts when the list was never saved or differs from the last save. Cancel, or a failed
+        /// save after Yes, keeps the page open; otherwise it removes the sync listener and the menu items added in
         /// Loaded.
         /// </summary>
         private void Leaving(object sender, CancelEventArgs e) {
@@ -659,7 +660,9 @@ namespace CyteRo.ui.shopping {
                 if (result == DialogUtility.DialogResult.Cancel) {
                     e.Cancel = true;
                 } else if (result == DialogUtility.DialogResult.Yes) {
-                    this.SaveShoppingList();
+                    if (!this.SaveShoppingList()) {
+                        e.Cancel = true;
+                    }
                 }
             }
             if (!e.Cancel) {
@@ -1506,6 +1509,10 @@ namespace CyteRo.ui.shopping {
                         ShoppingListDepartment targetParent = (ShoppingListDepartment)this.targetItemsControl.DataContext;
                         ShoppingListStore sourceStore = sourceParent.Store;
                         ShoppingListStore targetStore = targetParent.Store;
+                        if (sourceStore != targetStore) {
+                            sourceStore.Entries.Remove(dragEntry);
+                            targetStore.Entries.Add(dragEntry);
+                        }
                         dragEntry.Store = targetStore;
                         dragEntry.DepartmentID = targetParent.DepartmentID == "-1" ? null : targetParent.DepartmentID;
                         dragEntry.DepartmentName = targetParent.DepartmentName;
