@@ -116,8 +116,8 @@ namespace CyteRo.ui.admin {
                 topWindow = Window.GetWindow(sourceItemsControl);
 
                 initialMousePosition = e.GetPosition(topWindow);
-                // Null when the press is not on an item, e.g. empty space. draggedData then stays
-                // as it was.
+                draggedData = null;
+                // Null when the press is not on an item, e.g. empty space. No drag is armed then.
                 sourceItemContainer = sourceItemsControl.ContainerFromElement(visual) as FrameworkElement;
                 if (sourceItemContainer != null)
                 {

@@ -824,6 +824,7 @@ namespace CyteRo.ui.admin
                     {
                         topWindow = Window.GetWindow(sourceItemsControl);
                         initialMousePosition = e.GetPosition(topWindow);
+                        draggedData = null;
                         sourceItemContainer =
                             sourceItemsControl.ContainerFromElement(source) as FrameworkElement;
 

@@ -1041,6 +1041,7 @@ namespace CyteRo.ui.home
 				{
 					topWindow = Window.GetWindow(sourceItemsControl);
 					this.initialMousePosition = e.GetPosition(topWindow);
+				    draggedData = null;
 				    // ContainerFromElement maps the clicked element inside the template to the
 				    // item's container, whose DataContext is the dragged item.
 				    sourceItemContainer = sourceItemsControl.ContainerFromElement((DependencyObject)rootItemThatWasClicked) as FrameworkElement;

@@ -493,6 +493,7 @@ namespace CyteRo.ui.recipe {
 				this.topWindow = Window.GetWindow(this.sourceItemsControl);
 				this.initialMousePosition = e.GetPosition(this.topWindow);
 
+				this.draggedData = null;
 				this.sourceItemContainer = this.sourceItemsControl.ContainerFromElement(visual) as FrameworkElement;
 
 				if (this.sourceItemContainer != null) {
