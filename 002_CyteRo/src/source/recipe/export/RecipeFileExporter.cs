@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
@@ -18,7 +19,7 @@ namespace CyteRo.source.recipe.export {
     }
 
     /// <summary>
-    /// Numbers are written in the current culture, as the importer parses them. Every element the
+    /// Numbers are written in the invariant culture, as the importer parses them. Every element the
     /// importer looks up is written, empty when the value is missing, and the recipe's own name
     /// comes before the ingredient and side dish names the importer would otherwise find first.
     /// </summary>
@@ -38,17 +39,17 @@ namespace CyteRo.source.recipe.export {
           writer.WriteStartElement("recipes");
           writer.WriteStartElement("recipe");
           writer.WriteElementString("name", recipe.Name);
-          writer.WriteElementString("yield", Convert.ToString(recipe.Yield));
+          writer.WriteElementString("yield", Convert.ToString(recipe.Yield, CultureInfo.InvariantCulture));
           writer.WriteElementString("yield_uom", recipe.YieldUom);
-          writer.WriteElementString("servings", Convert.ToString(recipe.Servings));
+          writer.WriteElementString("servings", Convert.ToString(recipe.Servings, CultureInfo.InvariantCulture));
           writer.WriteElementString("category", RecipeDAO.GetFullCategory(recipe.CategoryID));
           writer.WriteElementString("source", RecipeDAO.GetFullSource(recipe.SourceID));
           writer.WriteElementString("source_page", recipe.SourcePage);
           writer.WriteElementString("author", recipe.Author);
           writer.WriteElementString("notes", recipe.Notes);
           writer.WriteElementString("photo", recipe.Photo != null ? Convert.ToBase64String(ImageUtility.EncodeImage(recipe.Photo, ".jpg")) : "");
-          writer.WriteElementString("prep_time_hrs", Convert.ToString(recipe.PrepTimeHours));
-          writer.WriteElementString("prep_time_min", Convert.ToString(recipe.PrepTimeMinutes));
+          writer.WriteElementString("prep_time_hrs", Convert.ToString(recipe.PrepTimeHours, CultureInfo.InvariantCulture));
+          writer.WriteElementString("prep_time_min", Convert.ToString(recipe.PrepTimeMinutes, CultureInfo.InvariantCulture));
           writer.WriteElementString("difficulty", recipe.Difficulty);
 
           writer.WriteStartElement("ingredients");
@@ -97,8 +98,8 @@ namespace CyteRo.source.recipe.export {
     /// Writes prefix_numerator and prefix_denominator; a plain value has an empty denominator.
     /// </summary>
     private static void WriteQuantity(XmlWriter writer, string prefix, Quantity quantity) {
-      writer.WriteElementString(prefix + "_numerator", Convert.ToString(quantity.NumeratorOrValue));
-      writer.WriteElementString(prefix + "_denominator", Convert.ToString(quantity.Denominator));
+      writer.WriteElementString(prefix + "_numerator", Convert.ToString(quantity.NumeratorOrValue, CultureInfo.InvariantCulture));
+      writer.WriteElementString(prefix + "_denominator", Convert.ToString(quantity.Denominator, CultureInfo.InvariantCulture));
     }
   }
 }
