@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text;
 using CyteRo.source.common.converters;
 
@@ -34,7 +35,7 @@ namespace CyteRo.source.common.beans {
         public Quantity(double? value) {
             // Goes through the string parser, so a double like 1.5 comes back as the fraction 3/2
             // rather than a plain value.
-            if(value.HasValue) ParseQuantityString(value.ToString());
+            if(value.HasValue) ParseQuantityString(value.Value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -48,18 +49,18 @@ namespace CyteRo.source.common.beans {
                 // 4/1.
                 if(denominator.HasValue && denominator.Value != 1) {
                     //can't have a decimal number in the numerator or denominator, it's just a value then
-                    if(denominator.Value.ToString().Contains(".") || numerator.Value.ToString().Contains(".")) {
+                    if(denominator.Value.ToString(CultureInfo.InvariantCulture).Contains(".") || numerator.Value.ToString(CultureInfo.InvariantCulture).Contains(".")) {
                         // A fractional part gives a single number, e.g. 1 / 2.5 = 0.4, which the
                         // parser turns into 2/5.
                         double? finalQuantity = numerator / denominator;
-                        ParseQuantityString(finalQuantity.ToString());
+                        ParseQuantityString(finalQuantity.Value.ToString(CultureInfo.InvariantCulture));
                     } else {
                         // The parser uses int.Parse on both halves, so this path needs
                         // whole-number parts such as "3/4".
-                        ParseQuantityString(numerator.Value.ToString() + "/" + denominator.Value.ToString());
+                        ParseQuantityString(numerator.Value.ToString(CultureInfo.InvariantCulture) + "/" + denominator.Value.ToString(CultureInfo.InvariantCulture));
                     }
                 } else {
-                    ParseQuantityString(numerator.Value.ToString());
+                    ParseQuantityString(numerator.Value.ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -132,7 +133,7 @@ namespace CyteRo.source.common.beans {
             }
 
             //If the interpretted value is plain, no need to display as value/1, just return the single value
-            else if(_mode == modes.value) return _value.Value.ToString();
+            else if(_mode == modes.value) return _value.Value.ToString(CultureInfo.InvariantCulture);
 
             // An empty quantity formats as null, not as an empty string.
             return null;
@@ -194,9 +195,8 @@ namespace CyteRo.source.common.beans {
                     //Add the whole values if you've got any
                     _numerator = _numerator + (whole * _denominator.Value);
                 } else if(value.Contains(".")) {
-                    // double.Parse follows the current culture, so the decimal point must match
-                    // it.
-                    double val = double.Parse(value);
+                    // The decimal point found above is read as one in every culture.
+                    double val = double.Parse(value, CultureInfo.InvariantCulture);
 
                     //These if statements convert back into fractions from numbers. The reason is, is if someone wants
                     //"five has 0.5 cups of super glue" that would be crappy. Auto-parse back to fraction so 1/2 shows
