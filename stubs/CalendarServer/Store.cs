@@ -49,6 +49,11 @@ namespace CalendarServer
         public string ID, Name, Description;
         public List<StoredEvent> Events = new List<StoredEvent>();
 
+        /// <summary>
+        /// When not 0, listing this calendar's events is answered with this HTTP status.
+        /// </summary>
+        public int FailEventsWith;
+
         public StoredEvent Add(StoredEvent e)
         {
             e.ID = Store.NewID("event");

@@ -210,6 +210,22 @@ namespace CyteRo.Tests
             Assert.Equal(2, server.Store.Calendar("Meals").Events.Count);
         }
 
+        [Theory, InlineData("GOOGLE"), InlineData("OUTLOOK")]
+        public void AFailedEventListLeavesBothSidesAsTheyWere(string provider)
+        {
+            StoredCalendar work = server.Store.AddCalendar("Work");
+            work.Add(new StoredEvent { Name = "Dentist", Start = At(4, 9), End = At(4, 10) });
+            Assert.True(Connect(provider));
+            Assert.True(Sync().Success);
+            StoredCalendar meals = server.Store.Calendar("Meals");
+
+            work.FailEventsWith = 503;
+            meals.FailEventsWith = 503;
+            Assert.False(Sync().Success);
+            Assert.Equal("Dentist", LocalEvents().Single().Text);
+            Assert.Equal(2, meals.Events.Count);
+        }
+
         [Fact]
         public void StopSyncingRemovesWhatTheCalendarBroughtIn()
         {

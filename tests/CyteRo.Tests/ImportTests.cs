@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CyteRo.source.recipe.common.beans;
 using CyteRo.source.recipe.common.dao;
 using CyteRo.source.recipe.import;
@@ -49,6 +51,24 @@ namespace CyteRo.Tests
                 Assert.Equal(new[] { "1:2½ cup Flour", "2:1.33 cup Milk" }, scones.Ingredients.Select(i => i.Order + ":" + i.Amount.FormattedValue + " " + i.Uom + " " + i.IngredientName));
                 Assert.Equal(new[] { "1:Mix", "2:Bake" }, scones.Instructions.Select(i => i.Order + ":" + i.Text));
                 Assert.Equal(new[] { "Jam:True:False" }, scones.SideDishes.Select(d => d.Name + ":" + d.IsIngredient + ":" + d.IsRecipe));
+            }
+        }
+
+        [Fact]
+        public void DecimalAmountsReadAlikeWhereTheDecimalMarkIsAComma()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (TestDatabase db = new TestDatabase())
+                {
+                    Assert.Equal(1.33, Import(db, Scones)[0].Ingredients[1].Amount.NumeratorOrValue);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -1,4 +1,6 @@
+using System.Globalization;
 using CyteRo.source.common.beans;
+using CyteRo.source.common.validators;
 using Xunit;
 
 namespace CyteRo.Tests
@@ -35,6 +37,14 @@ namespace CyteRo.Tests
             Assert.Equal(new double?[] { 13, 8 }, new[] { new Quantity("1.625").NumeratorOrValue, new Quantity("1.625").Denominator });
             Assert.Equal(new double?[] { 1.33, null }, new[] { new Quantity("1.33").NumeratorOrValue, new Quantity("1.33").Denominator });
             Assert.False(new Quantity(" ").HasValue);
+        }
+
+        [Fact]
+        public void TheAmountBoxRefusesWhatQuantityCannotRead()
+        {
+            QuantityValidationRule rule = new QuantityValidationRule();
+            Assert.True(rule.Validate("2 1/2", CultureInfo.CurrentCulture).IsValid);
+            Assert.All(new[] { "1/0", "1/2/3", "2 1/2 x" }, text => Assert.False(rule.Validate(text, CultureInfo.CurrentCulture).IsValid));
         }
 
         [Fact]
