@@ -143,7 +143,7 @@ namespace CyteRo.Tests
                 // This device's own log is marked processed before it is sent, so it is not replayed here.
                 Assert.Equal("P", Data.Scalar("select status from sync_processed_files where filename = ?", Path.GetFileName(log)));
                 SyncFileBean file = new SyncFileBean(log);
-                Assert.Equal(new[] { "My Meal Plan.db", "16", "master" }, new[] { file.Database, file.Version, file.DeviceID });
+                Assert.Equal(new[] { "My Meal Plan.db", VersionUtility.APP_VERSION.ToString(), "master" }, new[] { file.Database, file.Version, file.DeviceID });
                 Assert.InRange((DateTime.Now - file.Timestamp).TotalMinutes, -1, 1);
 
                 // Sent to this device's cloud folder as SyncTask's upload does (that method logs).
@@ -189,7 +189,7 @@ namespace CyteRo.Tests
             using (TestDatabase phone = new TestDatabase())
             {
                 string log = Path.Combine(phone.Folder, "phone-20240101120000.log");
-                File.WriteAllText(log, "#FILE: Other.db\n#VERSION: 16\ninsert into uoms (uom_id, uom) values ('phone:1', 'pinch')\n");
+                File.WriteAllText(log, "#FILE: Other.db\n#VERSION: " + VersionUtility.APP_VERSION + "\ninsert into uoms (uom_id, uom) values ('phone:1', 'pinch')\n");
 
                 Assert.True(Replay(log, new SyncProcessedResultBean()));
 

@@ -79,7 +79,7 @@ namespace CyteRo.Tests
                 string path = db.FilePath;
                 Assert.True(VersionUtility.CheckAndMaybeUpgradeFileVersion(ref path, null));
 
-                Assert.Equal(16L, Data.Scalar("PRAGMA user_version"));
+                Assert.Equal((long)VersionUtility.APP_VERSION, Data.Scalar("PRAGMA user_version"));
                 Assert.Equal("Milk|Corner Shop|Dairy", Data.Scalar("select title || '|' || store_name || '|' || department_name from shopping_list_entries_v1"));
             }
         }
