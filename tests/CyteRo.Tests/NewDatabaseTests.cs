@@ -17,7 +17,7 @@ namespace CyteRo.Tests
     {
         private static string SourceDb([CallerFilePath] string here = "")
         {
-            return Path.Combine(Path.GetDirectoryName(here), "..", "..", "002_CyteRo", "src", "source", "db");
+            return Path.Combine(Path.GetDirectoryName(here), "..", "..", "CyteRo", "source", "db");
         }
 
         private static List<string> Rows(SQLiteConnection conn, string sql)
