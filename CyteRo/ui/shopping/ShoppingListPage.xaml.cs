@@ -646,8 +646,8 @@ namespace CyteRo.ui.shopping {
 
         /// <summary>
         /// Prompts when the list was never saved or differs from the last save. Cancel, or a failed
-        /// save after Yes, keeps the page open; otherwise it removes the sync listener and the menu items added in
-        /// Loaded.
+        /// save after Yes, keeps the page open; otherwise it removes the sync listener and the menu
+        /// items added in Loaded.
         /// </summary>
         private void Leaving(object sender, CancelEventArgs e) {
             if (SavedState == null || IsSavedShoppingListChanged()) {
