@@ -119,7 +119,7 @@ namespace CyteRo.source.common.tasks
                         String deviceName = null;
                         // A file may contain several TYPE or NAME lines; the last one wins. A
                         // missing line leaves that value null.
-                        String[] lines = File.ReadAllText(deviceFile.FullName).Split('\n');
+                        String[] lines = File.ReadAllText(deviceFile.FullName).Split('\r', '\n');
                         foreach (String line in lines)
                         {
                             if (StringUtils.StartsWithIgnoreCase(line, "TYPE: "))
