@@ -140,6 +140,7 @@ namespace CyteRo.source.recipe.common.beans
           if(_description != value) {
             _description = value;
             NotifyPropertyChanged("Description");
+            NotifyPropertyChanged("HasDescription");
           }
         }
     }
@@ -188,6 +189,7 @@ namespace CyteRo.source.recipe.common.beans
         if(_servings != value) {
           _servings = value;
           NotifyPropertyChanged("Servings");
+          NotifyPropertyChanged("HasServings");
         }
       }
     }
@@ -392,6 +394,7 @@ namespace CyteRo.source.recipe.common.beans
         if(_prepTimeHours != value) {
           _prepTimeHours = value;
           NotifyPropertyChanged("PrepTimeHours");
+          NotifyPropertyChanged("HasPrepTime");
         }
       }
     }
@@ -404,6 +407,7 @@ namespace CyteRo.source.recipe.common.beans
         if(_prepTimeMinutes != value) {
           _prepTimeMinutes = value;
           NotifyPropertyChanged("PrepTimeMinutes");
+          NotifyPropertyChanged("HasPrepTime");
         }
       }
     }
@@ -425,6 +429,7 @@ namespace CyteRo.source.recipe.common.beans
           NotifyPropertyChanged("PrepTime");
           NotifyPropertyChanged("PrepTimeHours");
           NotifyPropertyChanged("PrepTimeMinutes");
+          NotifyPropertyChanged("HasPrepTime");
         }
       }
     }
