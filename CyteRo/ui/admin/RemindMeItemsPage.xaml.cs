@@ -132,7 +132,7 @@ namespace CyteRo.ui.admin
 			}
 
 			// This records whether a department was set before the save.
-			bool addedDept = StringUtils.IsNotEmpty(item.DepartmentID);
+			bool hadDepartment = StringUtils.IsNotEmpty(item.DepartmentID);
 
 			if (RemindMeItemDAO.SaveRemindMeItem(item))
 			{
@@ -148,7 +148,7 @@ namespace CyteRo.ui.admin
 
 				// If the save now shows a department where there was none before, the department
 				// list is reloaded and announced by hand.
-				if (!addedDept && StringUtils.IsNotEmpty(item.DepartmentID))
+				if (!hadDepartment && StringUtils.IsNotEmpty(item.DepartmentID))
 				{
 					Departments = GroceryStoreDAO.GetDepartments(null);
 					NotifyPropertyChanged("Departments");

@@ -373,8 +373,8 @@ namespace CyteRo.ui.common
 
         private void ingredientCatalogMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            IngredientCatalogPageFunction ingredientCatalogPageLIFO = new IngredientCatalogPageFunction();
-            this.MainFrame.Navigate(ingredientCatalogPageLIFO);
+            IngredientCatalogPageFunction ingredientCatalogPage = new IngredientCatalogPageFunction();
+            this.MainFrame.Navigate(ingredientCatalogPage);
         }
 
         private void purchasingInfoCatalogMenuItem_Click(object sender, RoutedEventArgs e)

@@ -1136,23 +1136,23 @@ namespace CyteRo.ui.home
 				
 				DragDropUtilities.InsertItemInItemsControl(targetItemsControl, data, this.insertionIndex);
 				
-				RecipeTreeComposite droppedOnitem = (RecipeTreeComposite)data;
+				RecipeTreeComposite droppedItem = (RecipeTreeComposite)data;
 				if (targetItemsControl is TreeViewItem)
 				{
 					TreeViewItem parentTreeViewItem = (TreeViewItem)targetItemsControl;
 					parentTreeViewItem.IsExpanded = true;
 					
 					// sounds like a lot of db code, but it'll really only affect one record.
-					droppedOnitem.Parent = (RecipeTreeComposite)parentTreeViewItem.DataContext;
+					droppedItem.Parent = (RecipeTreeComposite)parentTreeViewItem.DataContext;
 				}
 				else
 				{
-					droppedOnitem.Parent = null;
+					droppedItem.Parent = null;
 				}
 				
 				// The new parent is written straight away. A null parent means the item now sits
 				// at the tree root.
-				RecipeDAO.UpdateComponentParent(droppedOnitem);
+				RecipeDAO.UpdateComponentParent(droppedItem);
 			}
 
 			e.Handled = true;
@@ -2336,8 +2336,8 @@ namespace CyteRo.ui.home
 				String ingredientID = null;
 				String ratingID = null;
 				int? prepTimeMinutes = null;
-				int? lastNoPerUomNumberAgo = null;
-				String lastNoPerUomUomID = null;
+				int? lastMadeNumberAgo = null;
+				String lastMadeUomID = null;
 				String difficultyID = null;
 				double? estimatedCost = null;
 				
@@ -2355,9 +2355,9 @@ namespace CyteRo.ui.home
 				}
 				if (StringUtils.IsNotEmpty(recipeSearchLastMadeTextBox.Text))
 				{
-					lastNoPerUomNumberAgo = int.Parse(recipeSearchLastMadeTextBox.Text);
+					lastMadeNumberAgo = int.Parse(recipeSearchLastMadeTextBox.Text);
 					// The last-made unit is sent only when a number is given.
-					lastNoPerUomUomID = (String)recipeSearchLastMadeUomComboBox.SelectedValue;
+					lastMadeUomID = (String)recipeSearchLastMadeUomComboBox.SelectedValue;
 				}
 				if (recipeSearchDifficultyComboBox.SelectedValue != null)
 				{
@@ -2368,7 +2368,7 @@ namespace CyteRo.ui.home
 					estimatedCost = double.Parse(recipeSearchPriceTextBox.Text);
 				}
 				
-				SearchResults = RecipeSearchDAO.SearchRecipes(ingredientID, ratingID, prepTimeMinutes, lastNoPerUomNumberAgo, lastNoPerUomUomID, difficultyID, estimatedCost);
+				SearchResults = RecipeSearchDAO.SearchRecipes(ingredientID, ratingID, prepTimeMinutes, lastMadeNumberAgo, lastMadeUomID, difficultyID, estimatedCost);
 				showResults = true;
 			}
 			else

@@ -372,13 +372,13 @@ namespace CyteRo.ui.shopping {
             fileMenu.Items.Add(saveMenuItem);
             fileMenu.RegisterName(saveMenuItem.Name, saveMenuItem);
 
-            MenuItem openShoppingListMenuItem = new MenuItem();
-            openShoppingListMenuItem.Name = "printShoppingListMenuItem";
-            openShoppingListMenuItem.Command = ApplicationCommands.Print;
-            openShoppingListMenuItem.CommandTarget = this;
-            openShoppingListMenuItem.Icon = new Image() { Source = new BitmapImage(new System.Uri("/ui/images/printer.png", System.UriKind.Relative)) };
-            fileMenu.Items.Add(openShoppingListMenuItem);
-            fileMenu.RegisterName(openShoppingListMenuItem.Name, openShoppingListMenuItem);
+            MenuItem printShoppingListMenuItem = new MenuItem();
+            printShoppingListMenuItem.Name = "printShoppingListMenuItem";
+            printShoppingListMenuItem.Command = ApplicationCommands.Print;
+            printShoppingListMenuItem.CommandTarget = this;
+            printShoppingListMenuItem.Icon = new Image() { Source = new BitmapImage(new System.Uri("/ui/images/printer.png", System.UriKind.Relative)) };
+            fileMenu.Items.Add(printShoppingListMenuItem);
+            fileMenu.RegisterName(printShoppingListMenuItem.Name, printShoppingListMenuItem);
 
             MenuItem viewMenu = new MenuItem();
             viewMenu.Name = "viewMenuItem";
@@ -386,27 +386,27 @@ namespace CyteRo.ui.shopping {
             mainMenu.Items.Add(viewMenu);
             mainMenu.RegisterName(viewMenu.Name, viewMenu);
 
-            MenuItem storeCountUpDown = new MenuItem();
-            storeCountUpDown.Header = "Number of Stores";
-            viewMenu.Items.Add(storeCountUpDown);
+            MenuItem storeCountMenuItem = new MenuItem();
+            storeCountMenuItem.Header = "Number of Stores";
+            viewMenu.Items.Add(storeCountMenuItem);
 
             MenuItem storeCount1 = new MenuItem();
             storeCount1.Header = "1";
             storeCount1.IsCheckable = true;
             storeCount1.SetBinding(MenuItem.IsCheckedProperty, new Binding("Page.IsStoreCount1"));
-            storeCountUpDown.Items.Add(storeCount1);
+            storeCountMenuItem.Items.Add(storeCount1);
 
             MenuItem storeCount2 = new MenuItem();
             storeCount2.Header = "2";
             storeCount2.IsCheckable = true;
             storeCount2.SetBinding(MenuItem.IsCheckedProperty, new Binding("Page.IsStoreCount2"));
-            storeCountUpDown.Items.Add(storeCount2);
+            storeCountMenuItem.Items.Add(storeCount2);
 
-            MenuItem showRootLevelMenuItem = new MenuItem();
-            showRootLevelMenuItem.Header = "Group By Department";
-            showRootLevelMenuItem.IsCheckable = true;
-            showRootLevelMenuItem.SetBinding(MenuItem.IsCheckedProperty, new Binding("Page.GroupEntriesByDepartment"));
-            viewMenu.Items.Add(showRootLevelMenuItem);
+            MenuItem groupByDepartmentMenuItem = new MenuItem();
+            groupByDepartmentMenuItem.Header = "Group By Department";
+            groupByDepartmentMenuItem.IsCheckable = true;
+            groupByDepartmentMenuItem.SetBinding(MenuItem.IsCheckedProperty, new Binding("Page.GroupEntriesByDepartment"));
+            viewMenu.Items.Add(groupByDepartmentMenuItem);
 
             MenuItem showHideSourceRecipeLink = new MenuItem();
             showHideSourceRecipeLink.SetBinding(MenuItem.HeaderProperty, new Binding("Page.ShowHideSourceRecipeText"));
