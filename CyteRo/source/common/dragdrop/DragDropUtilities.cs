@@ -16,14 +16,14 @@ namespace CyteRo.source.common.dragdrop
             bool hasVerticalOrientation = true;
             if (itemContainer != null)
             {
-                Panel parentItemsControl = VisualTreeHelper.GetParent(itemContainer) as Panel;
-                if (parentItemsControl is StackPanel)
+                Panel parentPanel = VisualTreeHelper.GetParent(itemContainer) as Panel;
+                if (parentPanel is StackPanel)
                 {
-                    hasVerticalOrientation = ((StackPanel)parentItemsControl).Orientation == Orientation.Vertical;
+                    hasVerticalOrientation = ((StackPanel)parentPanel).Orientation == Orientation.Vertical;
                 }
-                else if (parentItemsControl is WrapPanel)
+                else if (parentPanel is WrapPanel)
                 {
-                    hasVerticalOrientation = ((WrapPanel)parentItemsControl).Orientation == Orientation.Vertical;
+                    hasVerticalOrientation = ((WrapPanel)parentPanel).Orientation == Orientation.Vertical;
                 }
             }
 

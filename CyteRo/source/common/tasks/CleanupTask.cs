@@ -244,10 +244,9 @@ namespace CyteRo.source.common.tasks
                 //start with our outgoing folder and scan through the files in the processed folder...
                 foreach (FileInfo ackFileInfo in processedFolder.EnumerateFiles())
                 {
-                    // Despite its name, "found" is true when some device has not yet acknowledged
-                    // the file. With no other device folders it stays false, and every ACK is
-                    // purged.
-                    bool found = false;
+                    // True when some device has not yet acknowledged the file. With no other device
+                    // folders it stays false, and every ACK is purged.
+                    bool missingAck = false;
                     List<FileInfo> ackFilesToDelete = new List<FileInfo>();
 
                     //make sure each device folder, has an ack file for this
@@ -263,12 +262,12 @@ namespace CyteRo.source.common.tasks
                         }
                         else
                         {
-                            found = true;
+                            missingAck = true;
                             break;
                         }
                     }
 
-                    if (!found)
+                    if (!missingAck)
                     {
                         //we have all the ack files, delete every thing...
                         Log.d(TAG, "  Purging: " + ackFileInfo.Name);

@@ -34,13 +34,13 @@ namespace CyteRo.source.common.tasks
                 try
                 {
                     // The sync window runs from one month back to two months ahead of now.
-                    DateTime daysAgo = DateTime.Now.AddMonths(-1);
-                    DateTime daysFromNow = DateTime.Now.AddMonths(2);
+                    DateTime windowStart = DateTime.Now.AddMonths(-1);
+                    DateTime windowEnd = DateTime.Now.AddMonths(2);
 
                     // IsRunning is set only after the window is computed, and the finally block
                     // clears it even if the sync throws.
                     IsRunning = true;
-                    ExternalCalendarUtility.SyncWithExternalCalendar(daysAgo, daysFromNow, false);
+                    ExternalCalendarUtility.SyncWithExternalCalendar(windowStart, windowEnd, false);
                 }
                 finally
                 {

@@ -1584,7 +1584,7 @@ namespace CyteRo.source.recipe.common.dao
         /// <returns>The list of category categories</returns>
         private static List<RecipeCategory> GetChildSubtree(RecipeCategory parent)
         {
-            List<RecipeCategory> category = new List<RecipeCategory>();
+            List<RecipeCategory> subtree = new List<RecipeCategory>();
 
             try
             {
@@ -1608,12 +1608,12 @@ namespace CyteRo.source.recipe.common.dao
                                 // Setting Parent lets DeleteCategory(trans, ...) move each child's
                                 // recipes to its immediate parent.
                                 child.Parent = parent;
-                                category.Add(child);
+                                subtree.Add(child);
 
                                 // Save subtree
-                                foreach (RecipeCategory transaction in GetChildSubtree(child))
+                                foreach (RecipeCategory descendant in GetChildSubtree(child))
                                 {
-                                    category.Add(transaction);
+                                    subtree.Add(descendant);
                                 }
                             }
                         }
@@ -1625,7 +1625,7 @@ namespace CyteRo.source.recipe.common.dao
                 LogUtility.ProcessError(ex);
             }
 
-            return category;
+            return subtree;
         }
 
         /// <summary>
@@ -1836,7 +1836,7 @@ namespace CyteRo.source.recipe.common.dao
         /// <returns>The list of source sources</returns>
         private static List<RecipeSource> GetChildSubtree(RecipeSource parent)
         {
-            List<RecipeSource> source = new List<RecipeSource>();
+            List<RecipeSource> subtree = new List<RecipeSource>();
 
             try
             {
@@ -1860,12 +1860,12 @@ namespace CyteRo.source.recipe.common.dao
                                 // The parent link lets the source delete hand recipes up one
                                 // level.
                                 child.Parent = parent;
-                                source.Add(child);
+                                subtree.Add(child);
 
                                 // Save subtree
-                                foreach (RecipeSource transaction in GetChildSubtree(child))
+                                foreach (RecipeSource descendant in GetChildSubtree(child))
                                 {
-                                    source.Add(transaction);
+                                    subtree.Add(descendant);
                                 }
                             }
                         }
@@ -1877,7 +1877,7 @@ namespace CyteRo.source.recipe.common.dao
                 LogUtility.ProcessError(ex);
             }
 
-            return source;
+            return subtree;
         }
 
         /// <summary>

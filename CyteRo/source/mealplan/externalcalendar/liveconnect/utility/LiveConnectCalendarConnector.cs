@@ -643,7 +643,7 @@ namespace CyteRo.source.mealplan.externalcalendar.liveconnect.utility
         {
             // When already connected and holding a refresh token, this is a silent refresh, so the
             // listener is not told of a connection change.
-            bool showingInApp = ExternalCalendarUtility.IsConnectedToOutlook && StringUtils.IsNotEmpty(ExternalCalendarUtility.CalendarProviderRefreshToken);
+            bool refreshMode = ExternalCalendarUtility.IsConnectedToOutlook && StringUtils.IsNotEmpty(ExternalCalendarUtility.CalendarProviderRefreshToken);
 
             StringBuilder requestUrl = new StringBuilder();
             requestUrl.Append(_tokenURI);
@@ -692,7 +692,7 @@ namespace CyteRo.source.mealplan.externalcalendar.liveconnect.utility
                         result.ErrorSummary = "Live Connect refused to authorize the connection";
                     }
 
-                    if (CalendarListener != null && !showingInApp)
+                    if (CalendarListener != null && !refreshMode)
                     {
                         CalendarListener.CalendarConnectedChanged(result.Success);
                     }
