@@ -272,7 +272,7 @@ namespace CyteRo.source.common.tasks
                     }
                     if (sameDatabase)
                     {
-                        if (version > 16)
+                        if (version > VersionUtility.APP_VERSION)
                         {
                             NotifyUserNeedToUpgrade();
                             return false;
