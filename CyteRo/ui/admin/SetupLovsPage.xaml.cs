@@ -1085,7 +1085,7 @@ namespace CyteRo.ui.admin
 
                         if (parent != null)
                         {
-                            target = parent as ItemsControl;
+                            target = parent;
                         }
                         else
                         {
@@ -1095,7 +1095,7 @@ namespace CyteRo.ui.admin
                 }
                 else
                 {
-                    target = itemsControl as ItemsControl;
+                    target = itemsControl;
                 }
             }
             else if (sender is ItemsControl)

@@ -1555,7 +1555,7 @@ namespace CyteRo.ui.home
 			// The nearest ItemsControl is the meal's Components list. Its ItemsSource must be an
 			// ObservableCollection<MealPlanComponent> for the removal to reach the bound data.
 			MealPlanComponent component = (MealPlanComponent)((Image)sender).DataContext;
-			((ObservableCollection<MealPlanComponent>)((ItemsControl)CommonUtility.FindAncestor<ItemsControl>((DependencyObject)e.OriginalSource)).ItemsSource).Remove(component);
+			((ObservableCollection<MealPlanComponent>)CommonUtility.FindAncestor<ItemsControl>((DependencyObject)e.OriginalSource).ItemsSource).Remove(component);
 		}
 		
 		private void recipeTreeView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -1616,7 +1616,7 @@ namespace CyteRo.ui.home
 			}
 			else
 			{
-				composite.Parent = (RecipeTreeComposite)targetFolder;
+				composite.Parent = targetFolder;
                 composite.IsSelected = true;
 				// Parent and IsSelected are set before insertion, so the new container comes up
 				// already selected.

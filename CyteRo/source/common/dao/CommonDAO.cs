@@ -189,7 +189,7 @@ namespace CyteRo.source.common.dao
 
                 using (SQLiteCustomCommand cmd = new SQLiteCustomCommand(sql.ToString(), trans.Connection, trans))
                 {
-                    ((SQLiteCustomCommand)cmd).WithReplication = withReplication;
+                    cmd.WithReplication = withReplication;
                     cmd.Parameters.Add(new SQLiteParameter("@setting_value", value));
                     cmd.Parameters.Add(new SQLiteParameter("@setting_name", setting.Name()));
                     cmd.ExecuteNonQuery();
