@@ -334,7 +334,7 @@ namespace CyteRo.ui.common
 
         private void openMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            // Open a different .cornDogs file
+            // Open a different .db file
             if (CommonUtility.OpenCornDogsFile(Window.GetWindow(this)))
             {
                 // replace any current database with this new one

@@ -100,7 +100,7 @@ namespace CyteRo.ui.recipe.import
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             //HACK!!! THIS FIXES FOCUS PROBLEMS WITH THE RECIPE GRID AFTER THIS WINDOW
-            //CLOSES DON'T REMOVE!!!!: NMCD-216, NMCD-11, NMCD-219, NMCD-212(?)
+            //CLOSES DON'T REMOVE!!!!
             CommonUtility.DoEvents();
             StartImportProcess();
         }
