@@ -298,7 +298,10 @@ namespace Calendar.UserControls.WeekView
 
             if (_appointments != null)
             {
-                List<Appointment> daySpanAppointments = _appointments.FindAll(apt => apt.IsAllDay == true);
+                // Only all-day items overlapping this week: AddDaySpanAppointment clips each one to it.
+                List<Appointment> daySpanAppointments = _appointments.FindAll(apt => apt.IsAllDay == true
+                                                                                    && apt.StartTime.Value.Date <= EndDate.Date
+                                                                                    && apt.EndTime.Value.Date >= StartDate.Date);
 
                 AddDaySpanAppointments(daySpanAppointments);
             }
